@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Markup;
-using Draverix.Graide.Gui.Properties;
 
 namespace Draverix.Graide.Gui
 {

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using Draverix.Graide.Gui.Properties;
 
 namespace Draverix.Graide.Gui
 {

@@ -2,7 +2,6 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using Draverix.Graide.Gui.Properties;
 
 namespace Draverix.Graide.Gui
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Windows.Data;
-using Draverix.Graide.Gui.Properties;
 
 namespace Draverix.Graide.Gui
 {

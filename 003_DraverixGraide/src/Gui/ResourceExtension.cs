@@ -4,7 +4,6 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Reflection;
 using System.Windows.Media.Imaging;
-using Draverix.Graide.Gui.Properties;
 
 namespace Draverix.Graide.Gui
 {

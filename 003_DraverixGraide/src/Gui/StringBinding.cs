@@ -1,5 +1,4 @@
 using System.Windows.Data;
-using Draverix.Graide.Gui.Properties;
 
 namespace Draverix.Graide.Gui
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Markup;
 using System.Reflection;
-using Draverix.Graide.Gui.Properties;
 
 namespace Draverix.Graide.Gui
 {

@@ -411,7 +411,7 @@ namespace Draverix.Graide.ColorCurves.Gui
 
 		private void Mode_Checked(object sender, RoutedEventArgs e)
 		{
-			curvesManager.Mode = (HSLumaButton.IsChecked == true) ? Curves.CurvesMode.HueSaturationLuma : Curves.CurvesMode.RgbLuma;
+			curvesManager.Mode = (HSLumaButton.IsChecked == true) ? Curves.CurvesMode.HSLuma : Curves.CurvesMode.LumaRGB;
 		}
 
 

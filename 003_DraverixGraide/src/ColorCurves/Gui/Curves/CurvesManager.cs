@@ -177,7 +177,7 @@ namespace Draverix.Graide.ColorCurves.Gui.Curves
                 return (displayValue * Math.PI) / 180.0;
             }
 
-            if (CurveUnits == CurveUnits.Normalized || axis == Axis.Saturation)
+            if (CurveUnits == CurveUnits.Percent || axis == Axis.Saturation)
             {
                 return displayValue / 100.0;
             }
@@ -197,7 +197,7 @@ namespace Draverix.Graide.ColorCurves.Gui.Curves
                 return "°";
             }
 
-            if (CurveUnits == CurveUnits.Normalized || axis == Axis.Saturation)
+            if (CurveUnits == CurveUnits.Percent || axis == Axis.Saturation)
             {
                 return "%";
             }
@@ -216,7 +216,7 @@ namespace Draverix.Graide.ColorCurves.Gui.Curves
                 return (curveValue * 180.0) / Math.PI;
             }
 
-            if (CurveUnits == CurveUnits.Normalized || axis == Axis.Saturation)
+            if (CurveUnits == CurveUnits.Percent || axis == Axis.Saturation)
             {
                 return curveValue * 100.0;
             }
@@ -240,7 +240,7 @@ namespace Draverix.Graide.ColorCurves.Gui.Curves
                 return 180.0 / Math.PI;
             }
 
-            if (CurveUnits == CurveUnits.Normalized || axis == Axis.Saturation)
+            if (CurveUnits == CurveUnits.Percent || axis == Axis.Saturation)
             {
                 return 100.0;
             }
@@ -799,7 +799,7 @@ namespace Draverix.Graide.ColorCurves.Gui.Curves
                 // curves. Curve 3 is active in both.
                 switch (Mode)
                 {
-                    case CurvesMode.Rgb:
+                    case CurvesMode.LumaRGB:
                         for (int curveIndex = 0; curveIndex <= 3; curveIndex++)
                         {
                             yield return Curves[curveIndex];
@@ -969,7 +969,7 @@ namespace Draverix.Graide.ColorCurves.Gui.Curves
                 if (value != Is8BitUnits)
                 {
                     // False always maps to Normalized.
-                    CurveUnits = value ? Draverix.Graide.ColorCurves.Gui.Curves.CurveUnits.Quantized8 : Draverix.Graide.ColorCurves.Gui.Curves.CurveUnits.Normalized;
+                    CurveUnits = value ? Draverix.Graide.ColorCurves.Gui.Curves.CurveUnits.Quantized8 : Draverix.Graide.ColorCurves.Gui.Curves.CurveUnits.Percent;
                 }
             }
         }

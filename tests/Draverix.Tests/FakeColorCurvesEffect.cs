@@ -1,0 +1,158 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Draverix.Graide.ColorCurves.Gui;
+
+namespace Draverix.Tests
+{
+    /// <summary>
+    /// Stands for the native Color Curves effect: twelve curves, each a list of nodes sorted by x,
+    /// with ids that stay with a node while its index changes. Curves 0..3 map an axis onto
+    /// itself; the others are relative hue curves.
+    /// </summary>
+    class FakeColorCurvesEffect : IColorCurvesEffect
+    {
+        internal class FakeNode
+        {
+            public int Id, Mode;
+            public float X, Y, LeftX, LeftY, RightX, RightY;
+        }
+
+        readonly List<FakeNode>[] curves = new List<FakeNode>[12];
+        readonly bool[] enabled = new bool[12];
+        readonly bool[] visible = new bool[12];
+        int nextId = 100;
+        float strength = 1;
+        int mode;
+        bool studioRgb;
+
+        public FakeColorCurvesEffect()
+        {
+            for (int i = 0; i < 12; i++)
+            {
+                enabled[i] = visible[i] = true;
+                ResetCurve(i);
+            }
+        }
+
+        internal List<FakeNode> Nodes(int curveIndex) => curves[curveIndex];
+
+        public float GetStrength() => strength;
+        public int GetMode() => mode;
+        public bool IsStudioRgb() => studioRgb;
+        public bool IsCurveEnabled(int curveIndex) => enabled[curveIndex];
+        public bool IsCurveVisible(int curveIndex) => visible[curveIndex];
+        public int GetNodeCount(int curveIndex) => curves[curveIndex].Count;
+        public int GetNodeId(int curveIndex, int nodeIndex) =>
+            nodeIndex >= 0 && nodeIndex < curves[curveIndex].Count ? curves[curveIndex][nodeIndex].Id : -1;
+        public int GetNodeIndex(int curveIndex, int nodeId) => curves[curveIndex].FindIndex(n => n.Id == nodeId);
+
+        public void GetNodePosition(int curveIndex, int nodeIndex, out float x, out float y)
+        {
+            x = curves[curveIndex][nodeIndex].X;
+            y = curves[curveIndex][nodeIndex].Y;
+        }
+
+        public int GetNodeMode(int curveIndex, int nodeIndex) => curves[curveIndex][nodeIndex].Mode;
+
+        public void GetNodeTangent(int curveIndex, int nodeIndex, int tangent, out float dx, out float dy, out float effectiveDx, out float effectiveDy)
+        {
+            FakeNode node = curves[curveIndex][nodeIndex];
+            effectiveDx = dx = tangent == 0 ? node.LeftX : node.RightX;
+            effectiveDy = dy = tangent == 0 ? node.LeftY : node.RightY;
+        }
+
+        public void SetStrength(float strength) => this.strength = strength;
+        public void SetMode(int mode) => this.mode = mode;
+        public void SetStudioRgb(bool value) => studioRgb = value;
+        public void EnableCurve(int curveIndex, bool enabled) => this.enabled[curveIndex] = enabled;
+
+        public bool SetCurveVisible(int curveIndex, bool visible)
+        {
+            this.visible[curveIndex] = visible;
+            return true;
+        }
+
+        public int SetNodePosition(int curveIndex, int nodeIndex, float x, float y)
+        {
+            FakeNode node = curves[curveIndex][nodeIndex];
+            node.X = x;
+            node.Y = y;
+            Sort(curveIndex);
+            return curves[curveIndex].IndexOf(node);
+        }
+
+        public void SetNodeMode(int curveIndex, int nodeIndex, int mode) => curves[curveIndex][nodeIndex].Mode = mode;
+
+        public void SetNodeTangent(int curveIndex, int nodeIndex, int tangent, float dx, float dy, bool keepAligned)
+        {
+            FakeNode node = curves[curveIndex][nodeIndex];
+            float otherLength = (float)Math.Sqrt(tangent == 0 ? node.RightX * node.RightX + node.RightY * node.RightY : node.LeftX * node.LeftX + node.LeftY * node.LeftY);
+            float length = (float)Math.Sqrt(dx * dx + dy * dy);
+            if (tangent == 0) { node.LeftX = dx; node.LeftY = dy; } else { node.RightX = dx; node.RightY = dy; }
+            if (keepAligned && length > 0)
+            {
+                // The opposite tangent turns to point the other way and keeps its length.
+                float ox = -dx / length * otherLength, oy = -dy / length * otherLength;
+                if (tangent == 0) { node.RightX = ox; node.RightY = oy; } else { node.LeftX = ox; node.LeftY = oy; }
+            }
+        }
+
+        public int InsertNode(int curveIndex, float x, float y, out int nodeIndex, int nodeId, bool adjustNeighbors)
+        {
+            var node = new FakeNode { Id = nodeId >= 0 ? nodeId : nextId++, X = x, Y = y, LeftX = -0.1f, RightX = 0.1f };
+            curves[curveIndex].Add(node);
+            Sort(curveIndex);
+            nodeIndex = curves[curveIndex].IndexOf(node);
+            return node.Id;
+        }
+
+        public void DeleteNode(int curveIndex, int nodeIndex) => curves[curveIndex].RemoveAt(nodeIndex);
+
+        public void ResetCurve(int curveIndex)
+        {
+            float end = IsCurveRelative(curveIndex) ? 0 : 1;
+            curves[curveIndex] = new List<FakeNode>
+            {
+                new FakeNode { Id = nextId++, X = 0, Y = 0, LeftX = -0.1f, RightX = 0.1f },
+                new FakeNode { Id = nextId++, X = 1, Y = end, LeftX = -0.1f, RightX = 0.1f },
+            };
+        }
+
+        public int FindNodeIndex(int curveIndex, float x) => curves[curveIndex].FindLastIndex(n => n.X <= x);
+
+        public void GetCurveAxes(int curveIndex, out int inputAxis, out int outputAxis)
+        {
+            inputAxis = outputAxis = curveIndex < 4 ? curveIndex : (int)Axis.Hue;
+        }
+
+        public float GetCurveValue(int curveIndex, float x)
+        {
+            List<FakeNode> nodes = curves[curveIndex];
+            int i = Math.Max(0, Math.Min(FindNodeIndex(curveIndex, x), nodes.Count - 2));
+            FakeNode a = nodes[i], b = nodes[i + 1];
+            return a.Y + (b.Y - a.Y) * (x - a.X) / (b.X - a.X);
+        }
+
+        public void GetCurveTangent(int curveIndex, float x, int tangent, out float dx, out float dy)
+        {
+            dx = 0.1f;
+            dy = GetCurveValue(curveIndex, x + 0.1f) - GetCurveValue(curveIndex, x);
+        }
+
+        public bool IsCurveRelative(int curveIndex) => curveIndex >= 4;
+
+        public void Transform(int r, int g, int b, out float hue, out float saturation, out float luma)
+        {
+            hue = saturation = 0;
+            luma = (r + g + b) / 765f;
+        }
+
+        void Sort(int curveIndex)
+        {
+            List<FakeNode> sorted = curves[curveIndex].OrderBy(n => n.X).ToList();
+            curves[curveIndex].Clear();
+            curves[curveIndex].AddRange(sorted);
+        }
+    }
+}
