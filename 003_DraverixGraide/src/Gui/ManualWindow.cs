@@ -309,6 +309,14 @@ namespace Draverix.Graide.Gui
 			ProcessDocument(DocumentViewer.Document);
 		}
 
+		/// <summary>
+		/// Opens the manual assembly "assemblyName.dll" in assemblyDirectory.
+		/// </summary>
+		public bool OpenDocument(string assemblyDirectory, string assemblyName)
+		{
+			return OpenDocument(Path.Combine(assemblyDirectory, assemblyName + ".dll"));
+		}
+
 		public bool OpenDocument(string assemblyFilename)
 		{
 			Assembly asm;

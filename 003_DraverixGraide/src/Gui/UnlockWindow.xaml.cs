@@ -41,7 +41,7 @@ namespace Draverix.Graide.Gui
             {
                 this.timer.Stop();
                 this.revertTextStoryboard.Remove(this);
-                this.failureStoryboard.Begin();
+                this.failureStoryboard.Begin(this);
                 return;
             }
 
@@ -50,11 +50,11 @@ namespace Draverix.Graide.Gui
             {
                 case RegistrationProgress.Failure:
                     this.timer.Stop();
-                    this.failureStoryboard.Begin();
+                    this.failureStoryboard.Begin(this);
                     break;
                 case RegistrationProgress.Success:
                     this.timer.Stop();
-                    this.successStoryboard.Begin();
+                    this.successStoryboard.Begin(this);
                     // Tunnels through the owner's element tree, so handlers there see that
                     // registration changed.
                     if (this.Owner != null) this.Owner.RaiseEvent(new RoutedEventArgs(UpdateRegistrationEvent, this));
