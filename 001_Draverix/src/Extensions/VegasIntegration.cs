@@ -53,9 +53,8 @@ namespace Draverix.Extensions {
 
     private void RenderAsDialog_Closed(object sender, EventArgs e) {
       if (currentRenderAsDialogInterface != null) {
-        // The sender is the dialog window or form, because RenderAsDialogInterface passes on the
-        // sender it gets.
-        if (sender == currentRenderAsDialogInterface.DialogWindow || sender == currentRenderAsDialogInterface.DialogForm) {
+        // The sender is the RenderAsDialogInterface itself, which raises Closed with itself.
+        if (sender == currentRenderAsDialogInterface) {
           currentRenderAsDialogInterface.Closed -= RenderAsDialog_Closed;
           currentRenderAsDialogInterface = null;
         }

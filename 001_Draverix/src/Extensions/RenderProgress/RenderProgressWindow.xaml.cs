@@ -95,7 +95,7 @@ namespace Draverix.Extensions.RenderProgress
 			}
 
 			Visibility visibility = System.Windows.Visibility.Visible;
-			if (renderData.Mode != RenderMode.Render)
+			if (renderData.Mode != RenderData.ProgressMode.Frames)
 			{
 				// real-time and on-the-fly rendering may drop some frames -> hide frame progress
 				visibility = System.Windows.Visibility.Collapsed;
@@ -210,13 +210,13 @@ namespace Draverix.Extensions.RenderProgress
 			{
 				frames = frames - renderData.Maximum;
 			}
-			if (renderData.Mode == RenderMode.Render)
+			if (renderData.Mode == RenderData.ProgressMode.Frames)
 			{
 				FrameProgressBlock.Text = frames + "/" + renderData.Maximum;
 			}
 			if (outputLengthString != null)
 			{
-				if (renderData.Mode == RenderMode.Render && !isFinished)
+				if (renderData.Mode == RenderData.ProgressMode.Frames && !isFinished)
 				{
 					TimeProgressBlock.Text = Timecode.FromFrames(frames).ToString(Module.Vegas.Project.Ruler.Format) + "/" + outputLengthString;
 				}
@@ -253,7 +253,7 @@ namespace Draverix.Extensions.RenderProgress
 				EstimatedSizeBlock.Text = FormatFileSize(renderData.ProjectedOutputSize);
 			}
 			string fps = Strings.Get("Fps");
-			if (renderData.Mode == RenderMode.Render)
+			if (renderData.Mode == RenderData.ProgressMode.Frames)
 			{
 				CurrentSpeedBlock.Text = renderData.CurrentRenderSpeed.ToString("F2") + " " + fps;
 				AverageSpeedBlock.Text = renderData.AverageRenderSpeed.ToString("F2") + " " + fps;
@@ -304,6 +304,9 @@ namespace Draverix.Extensions.RenderProgress
 					break;
 				case 3:
 					Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.BelowNormal;
+					break;
+				case 4:
+					Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.Idle;
 					break;
 			}
 		}

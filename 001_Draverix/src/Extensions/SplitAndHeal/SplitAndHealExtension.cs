@@ -10,7 +10,7 @@ namespace Draverix.Extensions.SplitAndHeal
   {
     public override IList<CustomCommand> GetCommands()
     {
-      return new[] {
+      return new CustomCommand[] {
         new SplitTracksCommand(),
         new TrimTracksStartCommand(),
         new TrimTracksEndCommand(),

@@ -85,7 +85,7 @@ namespace Draverix.Extensions.StreamEvents
                 // An ungrouped event gets a fresh group holding both halves so they move together
                 // afterwards.
                 TrackEventGroup group = new TrackEventGroup();
-                Module.Vegas.Project.TrackEventGroups.Add(group);
+                Module.Vegas.Project.Groups.Add(group);
                 group.Add(videoEvent);
                 group.Add(audioEvent);
               }
@@ -150,7 +150,7 @@ namespace Draverix.Extensions.StreamEvents
               else
               {
                 TrackEventGroup group = new TrackEventGroup();
-                Module.Vegas.Project.TrackEventGroups.Add(group);
+                Module.Vegas.Project.Groups.Add(group);
                 group.Add(videoEvent);
                 group.Add(audioEvent);
               }

@@ -3,9 +3,9 @@
 
 Writes minimal valid DirectX 9 ps_2_0 bytecode: ColorIcon.cso multiplies its sampled input by c0
 (the effect's Color); every other shader passes its input through. Cursors are blank 32x32 .cur
-files. Usage: make_stand_ins.py OUTPUT_FILE... (the file name picks what is written).
+files and icons blank 16x16 .png files. Usage: make_stand_ins.py OUTPUT_FILE... (the file name picks what is written).
 """
-import os, struct, sys
+import os, struct, sys, zlib
 
 def shader(multiply_by_c0):
     tokens = [0xFFFF0200,                          # ps_2_0
@@ -24,8 +24,20 @@ def blank_cursor():
     image = header + bytes(size * size * 4) + bytes(size * size // 8)
     return struct.pack("<HHH", 0, 2, 1) + struct.pack("<BBBBHHII", size, size, 0, 0, 0, 0, len(image), 22) + image
 
+def blank_png():
+    def chunk(kind, data):
+        return struct.pack(">I", len(data)) + kind + data + struct.pack(">I", zlib.crc32(kind + data))
+    rows = b"".join(b"\0" + bytes(16 * 4) for _ in range(16))
+    return (b"\x89PNG\r\n\x1a\n" + chunk(b"IHDR", struct.pack(">IIBBBBB", 16, 16, 8, 6, 0, 0, 0))
+            + chunk(b"IDAT", zlib.compress(rows)) + chunk(b"IEND", b""))
+
 for path in sys.argv[1:]:
     name = os.path.basename(path)
-    data = blank_cursor() if name.endswith(".cur") else shader(name == "ColorIcon.cso")
+    if name.endswith(".cur"):
+        data = blank_cursor()
+    elif name.endswith(".png"):
+        data = blank_png()
+    else:
+        data = shader(name == "ColorIcon.cso")
     with open(path, "wb") as f:
         f.write(data)

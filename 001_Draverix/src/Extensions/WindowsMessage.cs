@@ -1,0 +1,10 @@
+namespace Draverix.Extensions
+{
+    /// <summary>
+    /// Window messages handled by the main window hook.
+    /// </summary>
+    internal enum WindowsMessage : uint
+    {
+        WM_ACTIVATE = 0x0006,
+    }
+}

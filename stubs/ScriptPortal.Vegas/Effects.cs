@@ -1,0 +1,100 @@
+// Stand-in for the Vegas Pro video effects API (ScriptPortal.Vegas): the video bus keeps its
+// effects and their presets by name; no plug-in is loaded or run.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace ScriptPortal.Vegas
+{
+    public class VideoBus
+    {
+        public Effects Effects { get; } = new Effects();
+    }
+
+    public class Effects : IEnumerable<Effect>
+    {
+        private readonly List<Effect> effects = new List<Effect>();
+
+        public Effect AddEffect(PlugInNode plugIn)
+        {
+            var effect = new Effect(plugIn);
+            effects.Add(effect);
+            return effect;
+        }
+
+        public IEnumerator<Effect> GetEnumerator() => effects.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class Effect
+    {
+        private string preset;
+
+        internal Effect(PlugInNode plugIn)
+        {
+            PlugIn = plugIn;
+        }
+
+        public PlugInNode PlugIn { get; private set; }
+        public bool Bypass { get; set; }
+
+        /// <summary>
+        /// Applies the plug-in's preset of this name.
+        /// </summary>
+        public string Preset
+        {
+            get { return preset; }
+            set { preset = value; }
+        }
+
+        public object CurrentPreset => PlugIn.Presets.FirstOrDefault(p => p.Name == preset);
+    }
+
+    /// <summary>
+    /// A plug-in in the host's plug-in tree; its children are found by unique id.
+    /// </summary>
+    public class PlugInNode
+    {
+        private readonly List<PlugInNode> children = new List<PlugInNode>();
+
+        public PlugInNode(string uniqueId)
+        {
+            UniqueID = uniqueId;
+        }
+
+        public string UniqueID { get; private set; }
+        public EffectPresets Presets { get; } = new EffectPresets();
+
+        public void AddChild(PlugInNode child) => children.Add(child);
+
+        public PlugInNode GetChildByUniqueID(string uniqueId) => children.FirstOrDefault(c => c.UniqueID == uniqueId);
+    }
+
+    public class EffectPresets : IEnumerable<EffectPreset>
+    {
+        /// <summary>
+        /// Stands where the host keeps the COM object behind the list.
+        /// </summary>
+        private object myCOM = new object();
+        private readonly List<EffectPreset> presets = new List<EffectPreset>();
+
+        public void Add(EffectPreset preset) => presets.Add(preset);
+
+        public IEnumerator<EffectPreset> GetEnumerator() => presets.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class EffectPreset
+    {
+        /// <summary>
+        /// Stands where the host keeps the COM object behind the preset.
+        /// </summary>
+        private object myCOM = new object();
+
+        public EffectPreset(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; private set; }
+    }
+}
