@@ -62,12 +62,23 @@ namespace Draverix.Graide.ColorMatch.Gui
 		{
 			this.colorMatchEffect	= (IColorMatchEffect)Marshal.GetObjectForIUnknown (parameter);
 
+			Reset();
+		}
+
+		/// <summary>
+		/// Reads everything from the effect; the host calls it again when the effect was reset.
+		/// </summary>
+		public void Reset()
+		{
 			// Mode and sliders are read back from the effect; the sliders show percent, the effect
 			// keeps fractions, e.g. 0.35 shows as 35.
-			if(colorMatchEffect.GetMode((int)ModeKey.Correction) == (int)CorrectionMode.Continuous)
-				ContinuousButton.IsChecked	= true;
+			var modeButton	= colorMatchEffect.GetMode((int)ModeKey.Correction) == (int)CorrectionMode.Continuous ? ContinuousButton : ConstantButton;
+
+			// Checking the mode loads the pictures; when it is checked already, they are loaded here.
+			if(modeButton.IsChecked == true)
+				Correction_Checked(modeButton, null);
 			else
-				ConstantButton.IsChecked	= true;
+				modeButton.IsChecked	= true;
 
 			ShadowsBox.Value	= colorMatchEffect.GetShadows() * 100.0;
 			HighlightsBox.Value	= colorMatchEffect.GetHighlights() * 100.0;
@@ -187,8 +198,8 @@ namespace Draverix.Graide.ColorMatch.Gui
 					Marshal.FreeCoTaskMem(data);
 				}
 
-				// Ends any pending capture once a file image has replaced the picture.
-				colorMatchEffect.CaptureImage(null, 0);
+				// Ends any pending capture of this slot once a file image has replaced the picture.
+				colorMatchEffect.CaptureImage(null, slot);
 				return;
 			}
 		}
