@@ -155,7 +155,7 @@ namespace Draverix.Graide.ColorCurves.Gui
                 arrow.Height = arrow.Width;
                 arrow.Stretch = Stretch.Uniform;
                 arrow.VerticalAlignment = VerticalAlignment.Center;
-                arrow.Source = (ImageSource)FindResource("ArrowRight");
+                arrow.SetResourceReference(Image.SourceProperty, "ArrowRight");
                 panel.Children.Add(arrow);
 
                 text = new TextBlock();

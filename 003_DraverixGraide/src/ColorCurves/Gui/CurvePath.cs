@@ -1278,12 +1278,11 @@ namespace Draverix.Graide.ColorCurves.Gui
 				line.X1 = startPos.X;
 				line.Y1 = startPos.Y;
 				line.Visibility = Visibility.Visible;
-				// The hit zone starts at the same point as the line and both ends are set to
-				// startPos.
+				// The hit zone covers the whole extension line, so a click on it adds a node.
 				hitZone.X1 = line.X1;
 				hitZone.Y1 = line.Y1;
-				hitZone.X2 = startPos.X;
-				hitZone.Y2 = startPos.Y;
+				hitZone.X2 = line.X2;
+				hitZone.Y2 = line.Y2;
 				hitZone.Visibility = Visibility.Visible;
 			}
 
