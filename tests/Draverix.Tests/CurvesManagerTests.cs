@@ -66,6 +66,19 @@ namespace Draverix.Tests
         }
 
         [Fact]
+        public void DragLeavesNodesOfHiddenCurves()
+        {
+            manager.IsOverlayCurves = true;
+            Node green = manager.Curves[1].Nodes[1];
+            manager.SelectNodes(SelectMode.Replace, new[] { red.Nodes[0], green });
+            manager.SetCurveVisible(1, false);
+
+            manager.MoveSelectedNodes(red.Nodes[0], new Point(0, 0.2), null);
+            Assert.Equal(new Point(0, 0.2), red.Nodes[0].Position, new PointComparer());
+            Assert.Equal(new Point(1, 1), green.Position);
+        }
+
+        [Fact]
         public void TangentWithKeepAlignedUndoesBothSides()
         {
             Node node = red.Nodes[1];

@@ -17,8 +17,10 @@ namespace Draverix.Graide.ColorCurves.Gui.Curves
 
         public MoveSelectedNodesAction(Node referenceNode, Point newPosition, NodeSelection nodeSelection)
         {
-            nodes = nodeSelection.ToNodeIdArray();
-            oldPositions = nodeSelection.ToNodeArray().Select(n => n.Position).ToArray();
+            // Nodes of hidden curves stay where they are, as they do not count as selected.
+            Node[] selected = nodeSelection.ToNodeArray().Where(n => n.Curve.IsVisible).ToArray();
+            nodes = NodeIdReference.FromNodes(selected);
+            oldPositions = selected.Select(n => n.Position).ToArray();
             referenceOldPosition = referenceNode.Position;
             this.newPosition = newPosition;
         }
