@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Windows;
 
 namespace Draverix.Graide.ColorCurves.Gui.Curves
 {
@@ -14,8 +13,8 @@ namespace Draverix.Graide.ColorCurves.Gui.Curves
         private bool adjustNeighbors;
         private int nodeId = -1;
         /// <summary>
-        /// The curve's nodes before the insert; adjusting the neighbours changes their tangents,
-        /// which undo puts back.
+        /// The curve's nodes before the insert, kept only when adjusting the neighbours changes
+        /// their tangents, which undo puts back.
         /// </summary>
         private NodeBackup[] oldNodes;
 
@@ -29,7 +28,8 @@ namespace Draverix.Graide.ColorCurves.Gui.Curves
         public override bool Do(ICurvesActionHost host)
         {
             var effect = host.Effect;
-            oldNodes = host.Curves[curveIndex].Nodes.Select(n => new NodeBackup(n)).ToArray();
+            if (adjustNeighbors)
+                oldNodes = host.Curves[curveIndex].Nodes.Select(n => new NodeBackup(n)).ToArray();
             int nodeIndex;
             nodeId = effect.InsertNode(curveIndex, x, effect.GetCurveValue(curveIndex, x), out nodeIndex, nodeId, adjustNeighbors);
             if (nodeId < 0)
