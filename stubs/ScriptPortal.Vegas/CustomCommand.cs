@@ -25,7 +25,6 @@ namespace ScriptPortal.Vegas
         public string IconFile { get; set; }
         public bool CanAddToMenu { get; set; } = true;
         public bool Enabled { get; set; } = true;
-        public IList<CustomCommand> Children => children.AsReadOnly();
 
         public event EventHandler Invoked;
         public event EventHandler MenuPopup;

@@ -50,7 +50,8 @@ namespace ScriptPortal.Vegas
     }
 
     /// <summary>
-    /// A plug-in in the host's plug-in tree; its children are found by unique id.
+    /// A plug-in in the host's plug-in tree; its children are found by unique id. No plug-in is
+    /// loaded here, so the tree stays empty.
     /// </summary>
     public class PlugInNode
     {
@@ -64,8 +65,6 @@ namespace ScriptPortal.Vegas
         public string UniqueID { get; private set; }
         public EffectPresets Presets { get; } = new EffectPresets();
 
-        public void AddChild(PlugInNode child) => children.Add(child);
-
         public PlugInNode GetChildByUniqueID(string uniqueId) => children.FirstOrDefault(c => c.UniqueID == uniqueId);
     }
 
@@ -76,8 +75,6 @@ namespace ScriptPortal.Vegas
         /// </summary>
         private object myCOM = new object();
         private readonly List<EffectPreset> presets = new List<EffectPreset>();
-
-        public void Add(EffectPreset preset) => presets.Add(preset);
 
         public IEnumerator<EffectPreset> GetEnumerator() => presets.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();

@@ -248,7 +248,7 @@ namespace ScriptPortal.Vegas
     }
 
     /// <summary>
-    /// A media file as the project knows it: its path and its video and audio streams.
+    /// A media file as the project knows it: its video and audio streams.
     /// </summary>
     public class Media
     {
@@ -257,12 +257,10 @@ namespace ScriptPortal.Vegas
 
         public Media(string filePath, int videoStreamCount, int audioStreamCount)
         {
-            FilePath = filePath;
             videoStreams = Enumerable.Range(0, videoStreamCount).Select(i => new MediaStream(this)).ToArray();
             audioStreams = Enumerable.Range(0, audioStreamCount).Select(i => new MediaStream(this)).ToArray();
         }
 
-        public string FilePath { get; private set; }
         public bool HasVideo() => videoStreams.Length > 0;
         public bool HasAudio() => audioStreams.Length > 0;
         public MediaStream GetVideoStreamByIndex(int index) => index < videoStreams.Length ? videoStreams[index] : null;

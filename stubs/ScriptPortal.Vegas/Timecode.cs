@@ -45,19 +45,11 @@ namespace ScriptPortal.Vegas
             }
         }
 
-        public override string ToString() => ToString(RulerFormat.Time);
-
         public int CompareTo(Timecode other) => Nanos.CompareTo(other.Nanos);
-
-        public override bool Equals(object obj) => obj is Timecode other && other.Nanos == Nanos;
-
-        public override int GetHashCode() => Nanos.GetHashCode();
 
         public static Timecode operator +(Timecode a, Timecode b) => new Timecode(a.Nanos + b.Nanos);
         public static Timecode operator -(Timecode a, Timecode b) => new Timecode(a.Nanos - b.Nanos);
         public static bool operator <(Timecode a, Timecode b) => a.Nanos < b.Nanos;
         public static bool operator >(Timecode a, Timecode b) => a.Nanos > b.Nanos;
-        public static bool operator <=(Timecode a, Timecode b) => a.Nanos <= b.Nanos;
-        public static bool operator >=(Timecode a, Timecode b) => a.Nanos >= b.Nanos;
     }
 }

@@ -55,11 +55,8 @@ namespace ScriptPortal.Vegas
         /// </summary>
         public static class COM
         {
-            public static bool IsUndoBlockCheckSuppressed { get; private set; }
-
             public static void SuppressUndoBlockCheck(bool suppress)
             {
-                IsUndoBlockCheckSuppressed = suppress;
             }
         }
 
@@ -80,22 +77,19 @@ namespace ScriptPortal.Vegas
 
         public void Exit()
         {
-            Exited = true;
         }
 
-        public bool Exited { get; private set; }
-
+        /// <summary>
+        /// Asks the host to stop the running render; the host raises RenderFinished later, through
+        /// RaiseRenderFinished.
+        /// </summary>
         public void CancelAsynchronousTasks()
         {
-            RenderFinished?.Invoke(this, new RenderStatusEventArgs(RenderStatus.Canceled, 0));
         }
 
         public void ShowError(string message)
         {
-            LastError = message;
         }
-
-        public string LastError { get; private set; }
 
         public event EventHandler AppInitialized;
         public event EventHandler ProjectOpened;
@@ -118,10 +112,7 @@ namespace ScriptPortal.Vegas
     {
         public UndoBlock(string name)
         {
-            Name = name;
         }
-
-        public string Name { get; private set; }
 
         public void Dispose()
         {
