@@ -21,7 +21,7 @@ def shader(multiply_by_c0):
 def blank_cursor():
     size = 32
     header = struct.pack("<IiiHHIIiiII", 40, size, size * 2, 1, 32, 0, 0, 0, 0, 0, 0)
-    image = header + bytes(size * size * 4) + bytes(size * size // 8)
+    image = header + bytes(size * size * 4) + b"\xff" * (size * size // 8)  # AND mask of ones: transparent
     return struct.pack("<HHH", 0, 2, 1) + struct.pack("<BBBBHHII", size, size, 0, 0, 0, 0, len(image), 22) + image
 
 def blank_png():

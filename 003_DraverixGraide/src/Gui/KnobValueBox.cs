@@ -144,6 +144,7 @@ namespace Draverix.Graide.Gui
 
 		private void partKnob_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
 		{
+			SetCurrentValue(ValueProperty, e.NewValue);
 			if (partValueBox != null)
 				partValueBox.Text = e.NewValue.ToString(this.TextFormat, System.Globalization.CultureInfo.CurrentCulture);
 		}

@@ -9,7 +9,7 @@ namespace Draverix.Graide.Gui
     /// </summary>
     internal static class SafeNativeMethods
     {
-        [DllImport("user32.dll")]
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool PeekMessage(out Win32.MSG msg, IntPtr hWnd, uint filterMin, uint filterMax, uint removeMessage);
 
@@ -17,7 +17,7 @@ namespace Draverix.Graide.Gui
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool TranslateMessage(ref Win32.MSG msg);
 
-        [DllImport("user32.dll")]
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         public static extern IntPtr DispatchMessage(ref Win32.MSG msg);
 
         [DllImport("user32.dll")]

@@ -39,10 +39,16 @@ namespace Draverix.Graide.ColorMatch.Gui
 
 		public PictureAreaBox()
 		{
-			CaptureButton	= new ToggleButton { Content = Strings.Get("Capture"), Margin = new Thickness(0, 0, 4, 0) };
-			UseAreaButton	= new ToggleButton { Content = Strings.Get("UseArea"), Margin = new Thickness(0, 0, 4, 0) };
-			var loadButton	= new Button { Content = Strings.Get("LoadPicture"), Margin = new Thickness(0, 0, 4, 0) };
-			var saveButton	= new Button { Content = Strings.Get("SavePicture") };
+			CaptureButton	= new ToggleButton { Margin = new Thickness(0, 0, 4, 0) };
+			UseAreaButton	= new ToggleButton { Margin = new Thickness(0, 0, 4, 0) };
+			var loadButton	= new Button { Margin = new Thickness(0, 0, 4, 0) };
+			var saveButton	= new Button();
+
+			// Bound, so the texts follow a language change in the settings.
+			CaptureButton.SetBinding(ContentProperty, new StringBinding("Capture"));
+			UseAreaButton.SetBinding(ContentProperty, new StringBinding("UseArea"));
+			loadButton.SetBinding(ContentProperty, new StringBinding("LoadPicture"));
+			saveButton.SetBinding(ContentProperty, new StringBinding("SavePicture"));
 
 			// Click comes from the user only, so setting IsChecked from code raises none of these.
 			CaptureButton.Click	+= (s, e) => (CaptureButton.IsChecked == true ? Capture : CancelCapture)?.Invoke(this, EventArgs.Empty);
@@ -57,9 +63,13 @@ namespace Draverix.Graide.ColorMatch.Gui
 			toolBar.Margin	= new Thickness(0, 0, 0, 4);
 			DockPanel.SetDock(toolBar, Dock.Top);
 
-			var help	= new Hyperlink(new Run(Strings.Get("PictureHelp"))) { NavigateUri = new Uri("PictureArea", UriKind.Relative) };
-			hint.Inlines.Add(new Run(Strings.Get("NoPicture") + " "));
-			hint.Inlines.Add(help);
+			var helpText	= new Run();
+			var noPicture	= new Run();
+			helpText.SetBinding(Run.TextProperty, new StringBinding("PictureHelp"));
+			noPicture.SetBinding(Run.TextProperty, new StringBinding("NoPicture"));
+			hint.Inlines.Add(noPicture);
+			hint.Inlines.Add(new Run(" "));
+			hint.Inlines.Add(new Hyperlink(helpText) { NavigateUri = new Uri("PictureArea", UriKind.Relative) });
 
 			canvas.Children.Add(image);
 			canvas.Children.Add(area);
@@ -146,9 +156,8 @@ namespace Draverix.Graide.ColorMatch.Gui
 		public Size GetCanvasSize(Size size)
 		{
 			toolBar.Measure(new Size(Double.PositiveInfinity, Double.PositiveInfinity));
-			var height	= toolBar.DesiredSize.Height + toolBar.Margin.Top + toolBar.Margin.Bottom;
-
-			return new Size(size.Width, Math.Max(0.0, size.Height - height));
+			// DesiredSize holds the toolbar's margin.
+			return new Size(size.Width, Math.Max(0.0, size.Height - toolBar.DesiredSize.Height));
 		}
 
 		/// <summary>
@@ -210,10 +219,14 @@ namespace Draverix.Graide.ColorMatch.Gui
 			if(dialog.ShowDialog(Window.GetWindow(this)) != true)
 				return;
 
-			BitmapImage	img;
+			var img	= new BitmapImage();
 
 			try {
-				img	= new BitmapImage(new Uri(dialog.FileName));
+				// Read whole, so the file is not kept open and can be saved over.
+				img.BeginInit();
+				img.CacheOption	= BitmapCacheOption.OnLoad;
+				img.UriSource	= new Uri(dialog.FileName);
+				img.EndInit();
 			} catch(Exception e) {
 				MessageBox.Show(e.Message, Strings.Get("Error"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
 				return;
@@ -227,7 +240,8 @@ namespace Draverix.Graide.ColorMatch.Gui
 			if(ImageSource == null)
 				return;
 
-			var dialog	= new Microsoft.Win32.SaveFileDialog { Filter = Strings.Get("PictureFilter"), DefaultExt = ".png" };
+			// Written as PNG only, so the file name tells the effect what it holds.
+			var dialog	= new Microsoft.Win32.SaveFileDialog { Filter = Strings.Get("PngFilter"), DefaultExt = ".png" };
 
 			if(dialog.ShowDialog(Window.GetWindow(this)) != true)
 				return;
@@ -235,8 +249,13 @@ namespace Draverix.Graide.ColorMatch.Gui
 			var encoder	= new PngBitmapEncoder();
 
 			encoder.Frames.Add(BitmapFrame.Create(ImageSource));
-			using(var stream = File.Create(dialog.FileName))
-				encoder.Save(stream);
+			try {
+				using(var stream = File.Create(dialog.FileName))
+					encoder.Save(stream);
+			} catch(Exception e) {
+				MessageBox.Show(e.Message, Strings.Get("Error"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+				return;
+			}
 
 			Filename	= dialog.FileName;
 			ImageChanged?.Invoke(this, new ParameterChangedEventArgs(ParameterChangedReason.Save));
