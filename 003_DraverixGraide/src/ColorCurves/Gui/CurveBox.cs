@@ -4,6 +4,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Shapes;
 using Draverix.Graide.ColorCurves.Gui.Curves;
 using Draverix.Graide.Gui;
 
@@ -11,8 +13,9 @@ namespace Draverix.Graide.ColorCurves.Gui
 {
     /// <summary>
     /// One cell of the CurvesPanel: the background and the editable path of one curve. It is
-    /// shown while its curve is visible, is the source of the Maximize and Restore commands, and
-    /// carries out the node and curve commands on its own curves.
+    /// shown while its curve is visible, dimmed while it is bypassed, is the source of the Maximize
+    /// and Restore commands, and carries out the node and curve commands on its own curves. A drag
+    /// from an empty spot of the plot selects the nodes in its rectangle.
     /// </summary>
     class CurveBox : UserControl
     {
@@ -22,14 +25,19 @@ namespace Draverix.Graide.ColorCurves.Gui
         private CurvePath curvePath = new CurvePath();
         private CurvesManager curvesManager;
         private int index = -1;
+        private Rectangle selectionRectangle = new Rectangle { Stroke = Brushes.White, StrokeDashArray = new DoubleCollection { 2, 2 }, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
+        private Point? selectionStart;
 
         public CurveBox()
         {
             Focusable = true;
+            // The extension lines are long rays; nothing of the box reaches into its neighbours.
+            ClipToBounds = true;
             curvePath.SetBinding(CurvePath.HighlightColorProperty, new Binding("HighlightColor") { Source = this });
             Grid grid = new Grid();
             grid.Children.Add(background);
             grid.Children.Add(curvePath);
+            grid.Children.Add(selectionRectangle);
             Content = grid;
 
             CommandBindings.Add(new CommandBinding(ApplicationCommands.Copy, (s, e) => curvesManager.CopySelectedNodes(Curves), CanExecuteOnSelection));
@@ -69,7 +77,7 @@ namespace Draverix.Graide.ColorCurves.Gui
                 curvesManager.SetCurveVisible(curve.Index, false);
         }
 
-        private void CurvesManager_CurveVisibilityChanged(object sender, CurveEventArgs e)
+        private void CurvesManager_CurveStateChanged(object sender, CurveEventArgs e)
         {
             if (e.Curve.Index == index)
                 UpdateCurve();
@@ -83,6 +91,7 @@ namespace Draverix.Graide.ColorCurves.Gui
             background.Curve = curve;
             curvePath.Curve = curve;
             Visibility = curve.IsVisible ? Visibility.Visible : Visibility.Collapsed;
+            curvePath.Opacity = curve.IsEnabled ? 1.0 : 0.4;
         }
 
         protected override void OnPreviewMouseDown(MouseButtonEventArgs e)
@@ -93,14 +102,49 @@ namespace Draverix.Graide.ColorCurves.Gui
             base.OnPreviewMouseDown(e);
         }
 
-        protected override void OnMouseDoubleClick(MouseButtonEventArgs e)
+        protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
         {
-            base.OnMouseDoubleClick(e);
-            if (e.Handled || e.ChangedButton != MouseButton.Left)
+            base.OnMouseLeftButtonDown(e);
+            // CurvePath handles presses on its nodes, tangents and curve; one on an empty spot of
+            // the plot starts a rectangle selection.
+            if (e.Handled || e.ClickCount != 1 || GetCurveCoordinates(e.GetPosition(this)) == null || !CaptureMouse())
                 return;
-            RoutedCommand command = Commands.Restore.CanExecute(null, this) ? Commands.Restore : Commands.Maximize;
-            command.Execute(null, this);
+            selectionStart = e.GetPosition(curvePath);
             e.Handled = true;
+        }
+
+        protected override void OnMouseMove(MouseEventArgs e)
+        {
+            base.OnMouseMove(e);
+            if (selectionStart == null)
+                return;
+            Rect rect = new Rect(selectionStart.Value, e.GetPosition(curvePath));
+            selectionRectangle.Margin = new Thickness(rect.X, rect.Y, 0, 0);
+            selectionRectangle.Width = rect.Width;
+            selectionRectangle.Height = rect.Height;
+            selectionRectangle.Visibility = Visibility.Visible;
+        }
+
+        protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonUp(e);
+            if (selectionStart == null)
+                return;
+            // The modifiers as CurvePath maps them for a click; a click without a drag selects
+            // nothing, so with no modifier it clears the selection.
+            Rect rect = new Rect(selectionStart.Value, e.GetPosition(curvePath));
+            ModifierKeys keys = Keyboard.Modifiers;
+            SelectMode mode = keys == ModifierKeys.Shift ? SelectMode.Add : keys.HasFlag(ModifierKeys.Control) ? SelectMode.Toggle : SelectMode.Replace;
+            ReleaseMouseCapture();
+            curvesManager.SelectNodes(mode, curvePath.FindNodes(rect.X, rect.Y, rect.Width, rect.Height));
+            e.Handled = true;
+        }
+
+        protected override void OnLostMouseCapture(MouseEventArgs e)
+        {
+            base.OnLostMouseCapture(e);
+            selectionStart = null;
+            selectionRectangle.Visibility = Visibility.Collapsed;
         }
 
         public CurvesManager CurvesManager
@@ -109,11 +153,17 @@ namespace Draverix.Graide.ColorCurves.Gui
             set
             {
                 if (curvesManager != null)
-                    curvesManager.CurveVisibilityChanged -= CurvesManager_CurveVisibilityChanged;
+                {
+                    curvesManager.CurveVisibilityChanged -= CurvesManager_CurveStateChanged;
+                    curvesManager.CurveIsEnabledChanged -= CurvesManager_CurveStateChanged;
+                }
                 curvesManager = value;
                 curvePath.CurvesManager = value;
                 if (curvesManager != null)
-                    curvesManager.CurveVisibilityChanged += CurvesManager_CurveVisibilityChanged;
+                {
+                    curvesManager.CurveVisibilityChanged += CurvesManager_CurveStateChanged;
+                    curvesManager.CurveIsEnabledChanged += CurvesManager_CurveStateChanged;
+                }
                 UpdateCurve();
             }
         }
