@@ -2,6 +2,7 @@ using System.Linq;
 using System.Windows;
 using Draverix.Graide.ColorCurves.Gui;
 using Draverix.Graide.ColorCurves.Gui.Curves;
+using Draverix.Graide.Effects;
 using Xunit;
 
 namespace Draverix.Tests
@@ -11,7 +12,7 @@ namespace Draverix.Tests
     /// </summary>
     public class CurvesManagerTests
     {
-        readonly FakeColorCurvesEffect effect = new FakeColorCurvesEffect();
+        readonly ColorCurvesEffect effect = new ColorCurvesEffect();
         readonly CurvesManager manager;
         readonly Curve red;
 

@@ -1,24 +1,26 @@
+// Stand-in for the native Graide Color Curves effect, which hands itself to the GUI as
+// IColorCurvesEffect (and IRegistration, through EffectRegistration). Used by the tests and by
+// examples/ColorCurvesHost.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Draverix.Graide.ColorCurves.Gui;
 
-namespace Draverix.Tests
+namespace Draverix.Graide.Effects
 {
     /// <summary>
-    /// Stands for the native Color Curves effect: twelve curves, each a list of nodes sorted by x,
-    /// with ids that stay with a node while its index changes. Curves 0..3 map an axis onto
-    /// itself; the others are relative hue curves.
+    /// Twelve curves, each a list of nodes sorted by x, with ids that stay with a node while its
+    /// index changes. Curves 0..3 map an axis onto itself; the others are relative hue curves.
     /// </summary>
-    class FakeColorCurvesEffect : IColorCurvesEffect
+    class ColorCurvesEffect : EffectRegistration, IColorCurvesEffect
     {
-        internal class FakeNode
+        internal class EffectNode
         {
             public int Id, Mode;
             public float X, Y, LeftX, LeftY, RightX, RightY;
         }
 
-        readonly List<FakeNode>[] curves = new List<FakeNode>[12];
+        readonly List<EffectNode>[] curves = new List<EffectNode>[12];
         readonly bool[] enabled = new bool[12];
         readonly bool[] visible = new bool[12];
         int nextId = 100;
@@ -26,7 +28,8 @@ namespace Draverix.Tests
         int mode;
         bool studioRgb;
 
-        public FakeColorCurvesEffect()
+        public ColorCurvesEffect()
+            : base("Graide Color Curves")
         {
             for (int i = 0; i < 12; i++)
             {
@@ -35,7 +38,7 @@ namespace Draverix.Tests
             }
         }
 
-        internal List<FakeNode> Nodes(int curveIndex) => curves[curveIndex];
+        internal List<EffectNode> Nodes(int curveIndex) => curves[curveIndex];
 
         public float GetStrength() => strength;
         public int GetMode() => mode;
@@ -57,7 +60,7 @@ namespace Draverix.Tests
 
         public void GetNodeTangent(int curveIndex, int nodeIndex, int tangent, out float dx, out float dy, out float effectiveDx, out float effectiveDy)
         {
-            FakeNode node = curves[curveIndex][nodeIndex];
+            EffectNode node = curves[curveIndex][nodeIndex];
             effectiveDx = dx = tangent == 0 ? node.LeftX : node.RightX;
             effectiveDy = dy = tangent == 0 ? node.LeftY : node.RightY;
         }
@@ -75,7 +78,7 @@ namespace Draverix.Tests
 
         public int SetNodePosition(int curveIndex, int nodeIndex, float x, float y)
         {
-            FakeNode node = curves[curveIndex][nodeIndex];
+            EffectNode node = curves[curveIndex][nodeIndex];
             node.X = x;
             node.Y = y;
             Sort(curveIndex);
@@ -86,7 +89,7 @@ namespace Draverix.Tests
 
         public void SetNodeTangent(int curveIndex, int nodeIndex, int tangent, float dx, float dy, bool keepAligned)
         {
-            FakeNode node = curves[curveIndex][nodeIndex];
+            EffectNode node = curves[curveIndex][nodeIndex];
             float otherLength = (float)Math.Sqrt(tangent == 0 ? node.RightX * node.RightX + node.RightY * node.RightY : node.LeftX * node.LeftX + node.LeftY * node.LeftY);
             float length = (float)Math.Sqrt(dx * dx + dy * dy);
             if (tangent == 0) { node.LeftX = dx; node.LeftY = dy; } else { node.RightX = dx; node.RightY = dy; }
@@ -100,7 +103,7 @@ namespace Draverix.Tests
 
         public int InsertNode(int curveIndex, float x, float y, out int nodeIndex, int nodeId, bool adjustNeighbors)
         {
-            var node = new FakeNode { Id = nodeId >= 0 ? nodeId : nextId++, X = x, Y = y, LeftX = -0.1f, RightX = 0.1f };
+            var node = new EffectNode { Id = nodeId >= 0 ? nodeId : nextId++, X = x, Y = y, LeftX = -0.1f, RightX = 0.1f };
             curves[curveIndex].Add(node);
             Sort(curveIndex);
             nodeIndex = curves[curveIndex].IndexOf(node);
@@ -112,10 +115,10 @@ namespace Draverix.Tests
         public void ResetCurve(int curveIndex)
         {
             float end = IsCurveRelative(curveIndex) ? 0 : 1;
-            curves[curveIndex] = new List<FakeNode>
+            curves[curveIndex] = new List<EffectNode>
             {
-                new FakeNode { Id = nextId++, X = 0, Y = 0, LeftX = -0.1f, RightX = 0.1f },
-                new FakeNode { Id = nextId++, X = 1, Y = end, LeftX = -0.1f, RightX = 0.1f },
+                new EffectNode { Id = nextId++, X = 0, Y = 0, LeftX = -0.1f, RightX = 0.1f },
+                new EffectNode { Id = nextId++, X = 1, Y = end, LeftX = -0.1f, RightX = 0.1f },
             };
         }
 
@@ -128,9 +131,9 @@ namespace Draverix.Tests
 
         public float GetCurveValue(int curveIndex, float x)
         {
-            List<FakeNode> nodes = curves[curveIndex];
+            List<EffectNode> nodes = curves[curveIndex];
             int i = Math.Max(0, Math.Min(FindNodeIndex(curveIndex, x), nodes.Count - 2));
-            FakeNode a = nodes[i], b = nodes[i + 1];
+            EffectNode a = nodes[i], b = nodes[i + 1];
             return a.Y + (b.Y - a.Y) * (x - a.X) / (b.X - a.X);
         }
 
@@ -150,7 +153,7 @@ namespace Draverix.Tests
 
         void Sort(int curveIndex)
         {
-            List<FakeNode> sorted = curves[curveIndex].OrderBy(n => n.X).ToList();
+            List<EffectNode> sorted = curves[curveIndex].OrderBy(n => n.X).ToList();
             curves[curveIndex].Clear();
             curves[curveIndex].AddRange(sorted);
         }
