@@ -51,12 +51,10 @@ namespace ScriptPortal.Vegas
 
     /// <summary>
     /// A plug-in in the host's plug-in tree; its children are found by unique id. No plug-in is
-    /// loaded here, so the tree stays empty.
+    /// loaded here, so the tree has no children and a plug-in no presets.
     /// </summary>
     public class PlugInNode
     {
-        private readonly List<PlugInNode> children = new List<PlugInNode>();
-
         public PlugInNode(string uniqueId)
         {
             UniqueID = uniqueId;
@@ -65,7 +63,7 @@ namespace ScriptPortal.Vegas
         public string UniqueID { get; private set; }
         public EffectPresets Presets { get; } = new EffectPresets();
 
-        public PlugInNode GetChildByUniqueID(string uniqueId) => children.FirstOrDefault(c => c.UniqueID == uniqueId);
+        public PlugInNode GetChildByUniqueID(string uniqueId) => null;
     }
 
     public class EffectPresets : IEnumerable<EffectPreset>
@@ -74,9 +72,8 @@ namespace ScriptPortal.Vegas
         /// Stands where the host keeps the COM object behind the list.
         /// </summary>
         private object myCOM = new object();
-        private readonly List<EffectPreset> presets = new List<EffectPreset>();
 
-        public IEnumerator<EffectPreset> GetEnumerator() => presets.GetEnumerator();
+        public IEnumerator<EffectPreset> GetEnumerator() => Enumerable.Empty<EffectPreset>().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
