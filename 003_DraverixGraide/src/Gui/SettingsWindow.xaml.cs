@@ -3,11 +3,10 @@ using System.Diagnostics;
 using System.Text;
 using System.Windows;
 using System.Windows.Navigation;
-using Draverix.Graide.Gui;
 using Controls = System.Windows.Controls;
 
 
-namespace Draverix.Graide.ColorMatch.Gui {
+namespace Draverix.Graide.Gui {
 
 	/// <summary>
 	/// Interaction logic for SettingsWindow.xaml
@@ -15,11 +14,15 @@ namespace Draverix.Graide.ColorMatch.Gui {
 	public partial class SettingsWindow : Window {
 
 		private string originalLanguage;
-		private IColorMatchEffect colorMatchEffect;
 		private IRegistration registration;
+		private string purchaseLinkKey;
 
 
-		public SettingsWindow() {
+		/// <summary>
+		/// The effect's registration; a null one leaves the licence lines empty, as Update then
+		/// does nothing. The purchase link is read by its key when Unlock is pressed.
+		/// </summary>
+		public SettingsWindow(IRegistration registration, string purchaseLinkKey) {
 			InitializeComponent();
 			// UnlockWindow raises this routed event after a registration change. The handler
 			// refreshes the text and passes the event on to the owner.
@@ -32,6 +35,9 @@ namespace Draverix.Graide.ColorMatch.Gui {
 					break;
 				}
 			}
+			this.registration = registration;
+			this.purchaseLinkKey = purchaseLinkKey;
+			Update();
 		}
 
 		protected override void OnSourceInitialized(EventArgs e) {
@@ -67,7 +73,7 @@ namespace Draverix.Graide.ColorMatch.Gui {
 		}
 
 		private void UnlockButton_Click(object sender, RoutedEventArgs e) {
-			var dlg = new UnlockWindow(registration, Strings.Get("ColorMatchPurchaseLink"));
+			var dlg = new UnlockWindow(registration, Strings.Get(purchaseLinkKey));
 			dlg.Owner = this;
 			dlg.ShowDialog();
 		}
@@ -133,17 +139,6 @@ namespace Draverix.Graide.ColorMatch.Gui {
 				} else {
 					LicenseLine1.Text = Strings.Get("TrialHasExpired");
 				}
-			}
-		}
-
-		internal IColorMatchEffect ColorMatchEffect {
-			get { return colorMatchEffect; }
-			set {
-				colorMatchEffect = value;
-				// The same object must also implement IRegistration, or this cast throws. A null
-				// value leaves registration null, and Update then does nothing.
-				registration = (IRegistration)value;
-				Update();
 			}
 		}
 	}

@@ -432,7 +432,7 @@ namespace Draverix.Graide.ColorCurves.Gui
 
 		private void SettingsButton_Click(object sender, RoutedEventArgs e)
 		{
-			OpenDialog(new SettingsWindow() { ColorCurvesEffect = colorCurvesEffect });
+			OpenDialog(new SettingsWindow((IRegistration)colorCurvesEffect, "ColorCurvesPurchaseLink"));
 		}
 
 

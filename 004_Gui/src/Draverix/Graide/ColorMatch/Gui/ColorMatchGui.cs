@@ -253,9 +253,9 @@ namespace Draverix.Graide.ColorMatch.Gui
 
 		private void SettingsButton_Click(object sender, RoutedEventArgs e)
 		{
-			var preferences = new SettingsWindow();
+			// The effect must also implement IRegistration, or this cast throws.
+			var preferences = new SettingsWindow((IRegistration)colorMatchEffect, "ColorMatchPurchaseLink");
 
-			preferences.ColorMatchEffect	= colorMatchEffect;
 			OpenDialog(preferences);
 
 		}
