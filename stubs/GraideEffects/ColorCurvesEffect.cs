@@ -10,7 +10,8 @@ namespace Draverix.Graide.Effects
 {
     /// <summary>
     /// Twelve curves, each a list of nodes sorted by x, with ids that stay with a node while its
-    /// index changes. Curves 0..3 map an axis onto itself; the others are relative hue curves.
+    /// index changes. Curves 0..3 map an axis onto itself; the others are relative. Hue runs
+    /// 0..2π; Luma/RGB mode shows curves 0..3, HSL mode 3..11.
     /// </summary>
     class ColorCurvesEffect : EffectRegistration, IColorCurvesEffect
     {
@@ -19,6 +20,13 @@ namespace Draverix.Graide.Effects
             public int Id, Mode;
             public float X, Y, LeftX, LeftY, RightX, RightY;
         }
+
+        static readonly Axis[,] axes =
+        {
+            { Axis.Red, Axis.Red }, { Axis.Green, Axis.Green }, { Axis.Blue, Axis.Blue }, { Axis.Luma, Axis.Luma },
+            { Axis.Luma, Axis.Hue }, { Axis.Luma, Axis.Saturation }, { Axis.Hue, Axis.Hue }, { Axis.Hue, Axis.Luma },
+            { Axis.Hue, Axis.Saturation }, { Axis.Saturation, Axis.Saturation }, { Axis.Saturation, Axis.Luma }, { Axis.Saturation, Axis.Hue },
+        };
 
         readonly List<EffectNode>[] curves = new List<EffectNode>[12];
         readonly bool[] enabled = new bool[12];
@@ -44,7 +52,7 @@ namespace Draverix.Graide.Effects
         public int GetMode() => mode;
         public bool IsStudioRgb() => studioRgb;
         public bool IsCurveEnabled(int curveIndex) => enabled[curveIndex];
-        public bool IsCurveVisible(int curveIndex) => visible[curveIndex];
+        public bool IsCurveVisible(int curveIndex) => visible[curveIndex] && (mode == 0 ? curveIndex <= 3 : curveIndex >= 3);
         public int GetNodeCount(int curveIndex) => curves[curveIndex].Count;
         public int GetNodeId(int curveIndex, int nodeIndex) =>
             nodeIndex >= 0 && nodeIndex < curves[curveIndex].Count ? curves[curveIndex][nodeIndex].Id : -1;
@@ -103,7 +111,8 @@ namespace Draverix.Graide.Effects
 
         public int InsertNode(int curveIndex, float x, float y, out int nodeIndex, int nodeId, bool adjustNeighbors)
         {
-            var node = new EffectNode { Id = nodeId >= 0 ? nodeId : nextId++, X = x, Y = y, LeftX = -0.1f, RightX = 0.1f };
+            float range = Range(curveIndex);
+            var node = new EffectNode { Id = nodeId >= 0 ? nodeId : nextId++, X = x, Y = y, LeftX = -0.1f * range, RightX = 0.1f * range };
             curves[curveIndex].Add(node);
             Sort(curveIndex);
             nodeIndex = curves[curveIndex].IndexOf(node);
@@ -114,11 +123,11 @@ namespace Draverix.Graide.Effects
 
         public void ResetCurve(int curveIndex)
         {
-            float end = IsCurveRelative(curveIndex) ? 0 : 1;
+            float end = IsCurveRelative(curveIndex) ? 0 : 1, range = Range(curveIndex);
             curves[curveIndex] = new List<EffectNode>
             {
-                new EffectNode { Id = nextId++, X = 0, Y = 0, LeftX = -0.1f, RightX = 0.1f },
-                new EffectNode { Id = nextId++, X = 1, Y = end, LeftX = -0.1f, RightX = 0.1f },
+                new EffectNode { Id = nextId++, X = 0, Y = 0, LeftX = -0.1f * range, RightX = 0.1f * range },
+                new EffectNode { Id = nextId++, X = range, Y = end, LeftX = -0.1f * range, RightX = 0.1f * range },
             };
         }
 
@@ -126,12 +135,15 @@ namespace Draverix.Graide.Effects
 
         public void GetCurveAxes(int curveIndex, out int inputAxis, out int outputAxis)
         {
-            inputAxis = outputAxis = curveIndex < 4 ? curveIndex : (int)Axis.Hue;
+            inputAxis = (int)axes[curveIndex, 0];
+            outputAxis = (int)axes[curveIndex, 1];
         }
 
         public float GetCurveValue(int curveIndex, float x)
         {
             List<EffectNode> nodes = curves[curveIndex];
+            if (nodes.Count == 1)
+                return nodes[0].Y;
             int i = Math.Max(0, Math.Min(FindNodeIndex(curveIndex, x), nodes.Count - 2));
             EffectNode a = nodes[i], b = nodes[i + 1];
             return a.Y + (b.Y - a.Y) * (x - a.X) / (b.X - a.X);
@@ -147,9 +159,17 @@ namespace Draverix.Graide.Effects
 
         public void Transform(int r, int g, int b, out float hue, out float saturation, out float luma)
         {
-            hue = saturation = 0;
-            luma = (r + g + b) / 765f;
+            // Hexcone hue in radians, HSL saturation and Rec. 601 luma.
+            float red = r / 255f, green = g / 255f, blue = b / 255f;
+            float max = Math.Max(red, Math.Max(green, blue)), min = Math.Min(red, Math.Min(green, blue)), chroma = max - min;
+            float sector = chroma == 0 ? 0 : max == red ? (green - blue) / chroma : max == green ? (blue - red) / chroma + 2 : (red - green) / chroma + 4;
+            hue = (float)((sector < 0 ? sector + 6 : sector) * Math.PI / 3);
+            saturation = chroma == 0 ? 0 : chroma / (1 - Math.Abs(max + min - 1));
+            luma = 0.299f * red + 0.587f * green + 0.114f * blue;
         }
+
+        // Hue inputs run 0..2π, every other input 0..1.
+        float Range(int curveIndex) => axes[curveIndex, 0] == Axis.Hue ? (float)(2 * Math.PI) : 1;
 
         void Sort(int curveIndex)
         {
