@@ -62,7 +62,8 @@ namespace ScriptPortal.Vegas
 
         public string LongAppName { get; private set; }
         public Project Project { get; private set; }
-        public IWin32Window MainWindow { get; set; }
+        // Stands for Vegas Pro's main window: a plain form that is never shown.
+        public IWin32Window MainWindow { get; } = new Form();
         public Timecode Cursor { get; set; } = new Timecode();
         public PlugInNode VideoFX { get; } = new PlugInNode("VideoFX");
         public Transport Transport { get; } = new Transport();

@@ -115,7 +115,7 @@ namespace Draverix.Extensions {
     public static RenderAsDialogInterface FromChild(object child) {
       if (child is System.Windows.FrameworkElement element) {
         while (element != null) {
-          if (element is System.Windows.Window && element.GetType().FullName.EndsWith(".Vegas.RenderAs.RenderAsDialog")) {
+          if (element is System.Windows.Window && (element.GetType().FullName.EndsWith(".Vegas.RenderAs.RenderAsDialog") || element.GetType().FullName == "ScriptPortal.Vegas.RenderAsDialog")) {
             return new RenderAsDialogInterface(element as System.Windows.Window);
           }
           element = element.Parent as System.Windows.FrameworkElement;

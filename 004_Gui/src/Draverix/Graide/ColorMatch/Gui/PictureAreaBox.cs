@@ -184,6 +184,8 @@ namespace Draverix.Graide.ColorMatch.Gui
 			image.Width	= rect.Width;
 			image.Height	= rect.Height;
 			hint.Visibility	= hasData ? Visibility.Collapsed : Visibility.Visible;
+			// A canvas gives its children unlimited width, so the hint wraps only at a width of its own.
+			hint.Width	= Math.Max(0.0, canvas.ActualWidth - hint.Margin.Left - hint.Margin.Right);
 
 			var visibility	= hasData && UseAreaButton.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
 			var points	= corners.Select(c => new Point(rect.X + c.X * rect.Width, rect.Y + c.Y * rect.Height)).ToArray();
