@@ -94,7 +94,7 @@ namespace Draverix.Graide.Gui
 				if (DocumentViewer.Document.FindName(anchor) is FrameworkContentElement obj)
 					obj.BringIntoView();
 			}
-			else if (target.StartsWith(httpPrefix, StringComparison.Ordinal) || target.StartsWith("mailto:", StringComparison.Ordinal))
+			else if (target.StartsWith(httpPrefix, StringComparison.Ordinal) || target.StartsWith("https://", StringComparison.Ordinal) || target.StartsWith("mailto:", StringComparison.Ordinal))
 			{
 				ProcessStartInfo start = new ProcessStartInfo(e.Uri.AbsoluteUri);
 				Process.Start(start);

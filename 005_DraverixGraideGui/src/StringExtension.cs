@@ -109,7 +109,7 @@ namespace Draverix.Graide.Gui
 			}
 
 			/// <inheritdoc/>
-			public override int GetHashCode() => targetObject.GetHashCode() * 7 + targetProperty.GetHashCode();
+			public override int GetHashCode() => targetProperty.GetHashCode();
 			/// <inheritdoc/>
 			public override bool Equals(object other)
 			{
@@ -117,7 +117,8 @@ namespace Draverix.Graide.Gui
 					return false;
 
 				var b = (ClrStringBinding)other;
-				return targetObject.Equals(b.targetObject) && targetProperty.Equals(b.targetProperty);
+				// The same target and property are one binding, whichever weak reference holds them.
+				return targetObject.Target == b.targetObject.Target && targetProperty.Equals(b.targetProperty);
 			}
 		}
 	}

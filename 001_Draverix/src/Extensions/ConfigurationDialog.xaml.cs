@@ -186,8 +186,8 @@ namespace Draverix.Extensions
                     break;
                 }
             // If the stored language isn't offered, the first entry is checked so OK always finds
-            // a checked item.
-            if (!found)
+            // a checked item. With none stored (0), nothing is checked and OK leaves it alone.
+            if (!found && currentLcid != 0)
                 ((MenuItem)VegasLanguageItem.Items[0]).IsChecked = true;
 
             found = false;
@@ -313,6 +313,8 @@ namespace Draverix.Extensions
 
         private void CancelButton_Click(object sender, RoutedEventArgs e)
         {
+            // The extension language switches at once when chosen, so Cancel switches it back.
+            Strings.Language = originalLanguage;
             Close();
         }
 
@@ -370,10 +372,12 @@ namespace Draverix.Extensions
                 manualWindow.Closed += new EventHandler(manualWindow_Closed);
                 string directory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 if (!manualWindow.OpenDocument(Path.Combine(directory, "Draverix.Extensions.Manual_" + Strings.Language + ".dll"))
-                    && Strings.Language != Strings.DefaultLanguage
-                    && !manualWindow.OpenDocument(Path.Combine(directory, "Draverix.Extensions.Manual_" + Strings.DefaultLanguage + ".dll")))
+                    && (Strings.Language == Strings.DefaultLanguage
+                    || !manualWindow.OpenDocument(Path.Combine(directory, "Draverix.Extensions.Manual_" + Strings.DefaultLanguage + ".dll"))))
                 {
                     MessageBox.Show(Strings.Get("CannotOpenHelp"), Strings.Get("Error"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                    // The window was never shown, so the next request builds a fresh one.
+                    manualWindow = null;
                     return;
                 }
             }

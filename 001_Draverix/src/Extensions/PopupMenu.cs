@@ -250,8 +250,9 @@ namespace Draverix.Extensions
         public bool MeasureItem(IntPtr window, IntPtr lParam)
         {
             Win32.MEASUREITEMSTRUCT mi = (Win32.MEASUREITEMSTRUCT)Marshal.PtrToStructure(lParam, typeof(Win32.MEASUREITEMSTRUCT));
-            // No range check is made here, unlike DrawItem, so an ID outside this menu's range
-            // would index out of bounds.
+            // As in DrawItem, IDs outside this menu's range are left to the caller.
+            if (mi.itemID < firstId || mi.itemID >= firstId + this.MenuItems.Count)
+                return false;
             Int32 index = (int)mi.itemID - (int)firstId;
 
             MeasureItemEventArgs e = new MeasureItemEventArgs(Graphics.FromHwnd(window), index);
@@ -306,14 +307,14 @@ namespace Draverix.Extensions
             }
 
             // Display the menu and get the ID of the selection
-            Win32.RECT screenRect;
-            // TrackPopupMenu expects screen coordinates, so x and y are offset by the owner's
-            // window origin. The origin is the window's outer corner, not its client area.
-            SafeNativeMethods.GetWindowRect(ownerHandle, out screenRect);
+            // TrackPopupMenu expects screen coordinates, so x and y are mapped from the owner's
+            // client area.
+            System.Drawing.Point screenPoint = new System.Drawing.Point(x, y);
+            SafeNativeMethods.ClientToScreen(ownerHandle, ref screenPoint);
 
             // TPM_RETURNCMD makes the call return the chosen ID directly, with no WM_COMMAND sent.
             // A result of 0 means the menu was cancelled, which is safe because IDs start at 100.
-            UInt32 id = SafeNativeMethods.TrackPopupMenu(hMenu, (uint)Win32.TrackPopupMenuFlags.TPM_RETURNCMD, screenRect.Left + x, screenRect.Top + y, 0, ownerHandle, IntPtr.Zero);
+            UInt32 id = SafeNativeMethods.TrackPopupMenu(hMenu, (uint)Win32.TrackPopupMenuFlags.TPM_RETURNCMD, screenPoint.X, screenPoint.Y, 0, ownerHandle, IntPtr.Zero);
             SafeNativeMethods.DestroyMenu(hMenu);
 
             if (id == 0)

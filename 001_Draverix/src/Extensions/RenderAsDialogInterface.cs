@@ -465,8 +465,7 @@ namespace Draverix.Extensions {
         }
       } else if (DialogForm != null) {
         // On forms the click goes through RenderButton_Click, which can keep the original handler
-        // from running. Without an original handler, only the wrapper is attached and no handler
-        // is stored.
+        // from running. Without an original handler, the wrapper runs only the new one.
         if (!(DialogForm.Controls.Find("m_renderButton", true).FirstOrDefault() is System.Windows.Forms.Button renderButton)) return;
         EventHandler existingClickHandler = (EventHandler)GetDelegate(typeof(EventHandler), DialogForm, "m_renderButton_Click");
         if (existingClickHandler != null) {
@@ -476,6 +475,7 @@ namespace Draverix.Extensions {
           newRenderButtonClickHandler = handler;
         } else {
           renderButton.Click += RenderButton_Click;
+          newRenderButtonClickHandler = handler;
         }
       }
     }

@@ -14,6 +14,10 @@ namespace Draverix.Extensions
         public static extern bool GetWindowRect(IntPtr hWnd, out Win32.RECT rect);
 
         [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool ClientToScreen(IntPtr hWnd, ref System.Drawing.Point point);
+
+        [DllImport("user32.dll")]
         public static extern IntPtr CreatePopupMenu();
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "InsertMenuItemW")]

@@ -185,9 +185,9 @@ namespace Draverix.Graide.Gui
         private static IntPtr SourceHook(IntPtr handle, int message, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
             handled = false;
-            // 0x4000 is the MK_CONTROL bit in the wheel message's low word. Ctrl+wheel is
+            // 0x0008 is the MK_CONTROL bit in the wheel message's low word. Ctrl+wheel is
             // swallowed here so WPF never sees it.
-            if (message == Win32.WM_MOUSEWHEEL && (wParam.ToInt64() & 0x4000) != 0)
+            if (message == Win32.WM_MOUSEWHEEL && (wParam.ToInt64() & 0x0008) != 0)
             {
                 // Block ctrl+wheel
                 handled = true;
@@ -535,6 +535,7 @@ namespace Draverix.Graide.Gui
         private static void Application_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
             new ErrorWindow { Exception = e.Exception }.ShowDialog();
+            e.Handled = true;
         }
         
         /// <summary>

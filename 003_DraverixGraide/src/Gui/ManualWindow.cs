@@ -86,7 +86,7 @@ namespace Draverix.Graide.Gui
 					return;
 				}
 			}
-			else if (uri.StartsWith("http://", StringComparison.Ordinal) || uri.StartsWith("mailto:", StringComparison.Ordinal))
+			else if (uri.StartsWith("http://", StringComparison.Ordinal) || uri.StartsWith("https://", StringComparison.Ordinal) || uri.StartsWith("mailto:", StringComparison.Ordinal))
 			{
 				Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri));
 			}
@@ -340,9 +340,16 @@ namespace Draverix.Graide.Gui
 			Application.Current.Resources.MergedDictionaries.Add(this.Resources);
 			// The window's resources are merged into the application for the duration of
 			// LoadComponent so that resource references in the manual's XAML resolve. They are
-			// removed again straight afterwards.
-			FlowDocument document = (FlowDocument)Application.LoadComponent(Strings.GetResourceUri(asm, "/Manual.xaml"));
-			Application.Current.Resources.MergedDictionaries.Remove(this.Resources);
+			// removed again straight afterwards, also when the load fails.
+			FlowDocument document;
+			try
+			{
+				document = (FlowDocument)Application.LoadComponent(Strings.GetResourceUri(asm, "/Manual.xaml"));
+			}
+			finally
+			{
+				Application.Current.Resources.MergedDictionaries.Remove(this.Resources);
+			}
 
 			ProcessDocument(document);
 
@@ -367,7 +374,7 @@ namespace Draverix.Graide.Gui
 			{
 				// Search the visual tree for a ScrollViewer and remember its current position
 				ScrollViewer scrollViewer = FindScrollViewer(DocumentViewer);
-				IScrollInfo scrollInfo = scrollViewer.Content as IScrollInfo;
+				IScrollInfo scrollInfo = scrollViewer?.Content as IScrollInfo;
 				if (scrollInfo == null)
 				{
 					// We found a content element but we couldn't find a document viewer that has an IScrollInfo yet

@@ -11,8 +11,9 @@ namespace Draverix.Graide.Gui
 	{
 		public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
 		{
-			// Fewer than three inputs give 0°, the centre of the sweep.
-			if (values == null || values.Length < 3)
+			// Fewer than three inputs, or one not yet resolved (UnsetValue), give 0°, the centre of
+			// the sweep.
+			if (values == null || values.Length < 3 || !(values[0] is double) || !(values[1] is double) || !(values[2] is double))
 				return 0.0d;
 			var currentValue = (double)values[0];
 			var minimum = (double)values[1];

@@ -103,7 +103,7 @@ namespace Draverix.Graide.Gui
 
 			public override int GetHashCode()
 			{
-				return targetObject.GetHashCode() * 7 + targetProperty.GetHashCode();
+				return targetProperty.GetHashCode();
 			}
 
 			public override bool Equals(object other)
@@ -111,7 +111,8 @@ namespace Draverix.Graide.Gui
 				if (!(other is ClrStringBinding))
 					return false;
 				var o = (ClrStringBinding)other;
-				return targetObject.Equals(o.targetObject) && targetProperty.Equals(o.targetProperty);
+				// The same target and property are one binding, whichever weak reference holds them.
+				return targetObject.Target == o.targetObject.Target && targetProperty.Equals(o.targetProperty);
 			}
 		}
 	}

@@ -299,13 +299,13 @@ namespace Draverix.Graide.Gui
         /// </summary>
         public static Uri GetResourceUri(Assembly assembly, string path)
         {
-            // The URI includes the version, and the public key token when the assembly has one, so
-            // the resource resolves against this exact assembly even when several versions are
-            // loaded.
+            // The URI includes the version, and the public key token when the assembly has one
+            // (an unsigned one gives an empty token), so the resource resolves against this exact
+            // assembly even when several versions are loaded.
             var name = assembly.GetName();
             var publicKeyToken = name.GetPublicKeyToken();
             string pkt = string.Empty;
-            if (publicKeyToken != null)
+            if (publicKeyToken != null && publicKeyToken.Length > 0)
             {
                 pkt = ";";
                 foreach (var p in publicKeyToken)

@@ -112,9 +112,8 @@ namespace Draverix.Graide.Gui
         /// </summary>
         public static void SetCursorPos(double x, double y)
         {
-            // Rounds to the nearest pixel, e.g. 10.5 gives 11. Negative values round toward zero
-            // instead.
-            SafeNativeMethods.SetCursorPos((int)(x + 0.5), (int)(y + 0.5));
+            // Rounds to the nearest pixel, e.g. 10.5 gives 11 and -10.6 gives -11.
+            SafeNativeMethods.SetCursorPos((int)Math.Floor(x + 0.5), (int)Math.Floor(y + 0.5));
         }
         
         /// <summary>

@@ -120,8 +120,9 @@ namespace Draverix.Extensions.PreviewLevels
 		    {
 		    // The resource is a format string; placeholders {0}..{3} receive name, input start,
 		    // input end and gamma.
-		    StreamReader reader=new StreamReader(SW.Application.GetResourceStream(Draverix.Graide.Gui.Strings.GetResourceUri(Assembly.GetExecutingAssembly(), "/Resources/Draverix/Extensions/PreviewLevels/PresetDefinition.xml")).Stream, Encoding.UTF8);
-		    string xml=reader.ReadToEnd();
+		    string xml;
+		    using (StreamReader reader=new StreamReader(SW.Application.GetResourceStream(Draverix.Graide.Gui.Strings.GetResourceUri(Assembly.GetExecutingAssembly(), "/Resources/Draverix/Extensions/PreviewLevels/PresetDefinition.xml")).Stream, Encoding.UTF8))
+			    xml=reader.ReadToEnd();
 		    // Invariant culture keeps a dot as decimal separator in the XML regardless of the
 		    // user's locale.
 		    return String.Format(System.Globalization.CultureInfo.InvariantCulture, xml,

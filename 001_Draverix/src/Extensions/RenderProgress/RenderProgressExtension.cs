@@ -59,9 +59,10 @@ namespace Draverix.Extensions.RenderProgress
 		private void renderAsDialog_Closed(object sender, EventArgs e)
 		{
 			currentRenderData = new RenderData((RenderAsDialogInterface)sender);
-			// If rendering has already started, the data goes straight to the window; otherwise it
-			// is kept for vegas_RenderStarted.
-			if (window != null)
+			// If rendering has already started, the data goes straight to its window; otherwise,
+			// or while the window of an earlier render is still open, it is kept for
+			// vegas_RenderStarted.
+			if (window != null && !window.IsFinished)
 			{
 				window.SetRenderData(currentRenderData);
 				currentRenderData = null;

@@ -38,6 +38,8 @@ namespace Draverix.Extensions.RenderProgress
 
 		public bool CancelOnClose { get; set; } = true;
 
+		public bool IsFinished => isFinished;
+
 		/// <summary>
 		/// Sets the read-only attribute on a file and later puts its original attributes back.
 		/// </summary>

@@ -201,13 +201,13 @@ namespace Draverix.Extensions.SplitAndHeal
 
           foreach (TrackEvent e in events)
           {
-            // Every unlocked member of the group is trimmed, including members on unselected
-            // tracks.
+            // Every unlocked member of the group that straddles the cursor is trimmed, including
+            // members on unselected tracks.
             if (e.IsGrouped)
             {
               foreach (TrackEvent ge in e.Group)
               {
-                if (!ge.Locked)
+                if (!ge.Locked && ge.Start < cursor && ge.End > cursor)
                   Trim(ge);
               }
             }
@@ -248,7 +248,7 @@ namespace Draverix.Extensions.SplitAndHeal
             {
               foreach (TrackEvent ge in e.Group)
               {
-                if (!ge.Locked)
+                if (!ge.Locked && ge.Start < cursor && ge.End > cursor)
                   ge.End = cursor;
               }
             }

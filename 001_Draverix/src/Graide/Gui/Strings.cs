@@ -149,7 +149,7 @@ namespace Draverix.Graide.Gui {
 			AssemblyName name = assembly.GetName();
 			byte[] token = name.GetPublicKeyToken();
 			string tokenString = string.Empty;
-			if (token != null) {
+			if (token != null && token.Length > 0) {
 				tokenString = ";";
 				foreach (byte element in token) {
 					tokenString += element.ToString("x2");

@@ -90,9 +90,8 @@ namespace Draverix.Graide.Gui {
 		}
 
 		public static void SetCursorPos(double x, double y) {
-			// Adding 0.5 before truncating rounds to the nearest pixel for non-negative values,
-			// e.g. 10.6 gives 11.
-			SafeNativeMethods.SetCursorPos((int)(x + 0.5), (int)(y + 0.5));
+			// Rounds to the nearest pixel, e.g. 10.6 gives 11 and -10.6 gives -11.
+			SafeNativeMethods.SetCursorPos((int)Math.Floor(x + 0.5), (int)Math.Floor(y + 0.5));
 		}
 
 		/// <summary>

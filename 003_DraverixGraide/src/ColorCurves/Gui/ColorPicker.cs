@@ -148,13 +148,12 @@ namespace Draverix.Graide.ColorCurves.Gui
             values[2] = color.B / 255f;
 
             curvesEffect.Transform(color.R, color.G, color.B,
-                out float newR, out float newG, out float newB);
+                out float hue, out float saturation, out float luma);
 
-            // Transformed values are stored in B, R, G order, unlike the R, G, B order of slots
-            // 0-2.
-            values[3] = newB;
-            values[4] = newR;
-            values[5] = newG;
+            // Slots 3-5 follow Axis: luma, hue, saturation, as in MultiColor.
+            values[3] = luma;
+            values[4] = hue;
+            values[5] = saturation;
         }
 
         private void StopPicking()

@@ -83,8 +83,9 @@ namespace Draverix.Graide.ColorCurves.Gui
 
         private void CurvesManager_CurveVisibilityChanged(object sender, CurveEventArgs e)
         {
-            // Only changes to this button's own curve update its checked state.
-            if (e.Curve.Index == curve.Index)
+            // Only changes to this button's own curve update its checked state; a button whose
+            // axes match no curve has none.
+            if (curve != null && e.Curve.Index == curve.Index)
                 UpdateIsChecked();
         }
 

@@ -205,7 +205,10 @@ namespace Draverix.Graide.ColorCurves.Gui
 
 			ColorCurvesGui curveEditor = GraideGui.FindLogicalAncestor<ColorCurvesGui>(this);
 			// Preview handlers on the ancestor editor catch modifier keys even when this canvas
-			// does not have keyboard focus.
+			// does not have keyboard focus. Loaded comes again after each Unloaded, so the handlers
+			// are taken off first and never added twice.
+			Keyboard.RemovePreviewKeyDownHandler(curveEditor, ColorCurvesGui_PreviewKey);
+			Keyboard.RemovePreviewKeyUpHandler(curveEditor, ColorCurvesGui_PreviewKey);
 			Keyboard.AddPreviewKeyDownHandler(curveEditor, ColorCurvesGui_PreviewKey);
 			Keyboard.AddPreviewKeyUpHandler(curveEditor, ColorCurvesGui_PreviewKey);
 		}
@@ -313,8 +316,8 @@ namespace Draverix.Graide.ColorCurves.Gui
 				{
 					CurveBrush = new SolidColorBrush(curve.Color);
 					CurveBrush.Freeze();
+					UpdateCurve();
 				}
-				UpdateCurve();
 				InvalidateVisual();
 			}
 		}

@@ -361,6 +361,8 @@ namespace Draverix.Graide.ColorCurves.Gui
             int columns;
             int rows;
             SelectOrientation(availableSize, out columns, out rows);
+            if (columns == 0 || rows == 0)
+                return new Size();
 
             int col = 0;
             int row = 0;

@@ -350,8 +350,8 @@ namespace Draverix.Graide.ColorCurves.Gui.Curves
                 return false;
             }
             newNodeIndex = host.Effect.SetNodePosition(curveIndex, oldNodeIndex, (float)newPosition.X, (float)newPosition.Y);
-            // The notification uses oldNodeIndex even though the node may now be at newNodeIndex.
-            host.OnNodeChanged(host.Curves[curveIndex].Nodes[oldNodeIndex]);
+            // The node may have passed a neighbour, so it is notified at its new index.
+            host.OnNodeChanged(host.Curves[curveIndex].Nodes[newNodeIndex]);
             return true;
         }
         public override void Undo(ICurvesActionHost host)

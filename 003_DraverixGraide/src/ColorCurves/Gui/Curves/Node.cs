@@ -21,14 +21,13 @@ namespace Draverix.Graide.ColorCurves.Gui.Curves
 		public override bool Equals(object obj)
 		{
 			Node node = obj as Node;
-			// Equality and hashing use the current Index, which the effect derives from Id, so a
-			// node's hash may change once nodes are reordered.
-			return node != null && Equals(Curve, node.Curve) && node.Index == Index;
+			// Equality and hashing use the stable Id, so they hold when nodes are reordered.
+			return node != null && Equals(Curve, node.Curve) && node.Id == Id;
 		}
 
 		public override int GetHashCode()
 		{
-			return Curve.GetHashCode() * 11 + Index.GetHashCode();
+			return Curve.GetHashCode() * 11 + Id.GetHashCode();
 		}
 
 		/// <summary>

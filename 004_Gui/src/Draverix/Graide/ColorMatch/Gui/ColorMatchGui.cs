@@ -440,14 +440,13 @@ namespace Draverix.Graide.ColorMatch.Gui
 				manualWindow = new ManualWindow(GraideGui.Resources);
 				manualWindow.Closed += new EventHandler(manualWindow_Closed);
 
-				// Falls back to the default-language manual; if the current language already is
-				// the default, a failed open still shows the window.
+				// Falls back to the default-language manual. When neither opens, the unshown window
+				// is dropped so the next request builds a fresh one.
 				if(!manualWindow.OpenDocument(path, "Draverix.Graide.ColorMatch.Manual_" + Strings.Language)) {
-					if(Strings.Language != Strings.DefaultLanguage) {
-						if(!manualWindow.OpenDocument(path, "Draverix.Graide.ColorMatch.Manual_" + Strings.DefaultLanguage)) {
-							MessageBox.Show(Strings.Get("CannotOpenHelp"), Strings.Get("Error"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
-							return;
-						}
+					if(Strings.Language == Strings.DefaultLanguage || !manualWindow.OpenDocument(path, "Draverix.Graide.ColorMatch.Manual_" + Strings.DefaultLanguage)) {
+						MessageBox.Show(Strings.Get("CannotOpenHelp"), Strings.Get("Error"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+						manualWindow = null;
+						return;
 					}
 				}
 			}
