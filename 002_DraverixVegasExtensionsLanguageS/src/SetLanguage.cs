@@ -9,18 +9,18 @@ namespace Draverix.VegasExtensions.LanguageSwitcher {
 		static void Main(string[] args) {
 			if(args.Length != 2) { Environment.ExitCode = 1; return; }
 
-			// target – reject obvious path-traversal or separators
-			string target = args[0];
+			// version – reject obvious path-traversal or separators
+			string version = args[0];
 			// Backslash or ".." would let the key escape the product's version subtree; a version
 			// key must be a single path segment.
-			if(target.Contains("..") || target.Contains('\\') || target.Contains('/')) { Environment.ExitCode = 1; return; }
+			if(version.Contains("..") || version.Contains('\\') || version.Contains('/')) { Environment.ExitCode = 1; return; }
 
 			int langId;
 			if(!int.TryParse(args[1], out langId)) { Environment.ExitCode = 1; return; }
 
 			try {
 				RegistryKey key = Registry.LocalMachine.OpenSubKey(
-					@"SOFTWARE\Sony Creative Software\Vegas Pro\" + target + @"\Lang",
+					@"SOFTWARE\Sony Creative Software\Vegas Pro\" + version + @"\Lang",
 					RegistryKeyPermissionCheck.ReadWriteSubTree);
 				// Missing key means that version isn't installed; exit 2 like a write failure,
 				// while 1 is reserved for bad arguments.
