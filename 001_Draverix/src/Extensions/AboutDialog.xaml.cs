@@ -18,8 +18,8 @@ namespace Draverix.Extensions
         public AboutDialog()
         {
             InitializeComponent();
-            VersionInfo.Text = Graide.Gui.Strings.Get("Version") + " 1.0.18.0";
-            Copyright.Text = "Copyright (c) 2022 Example Author".Replace("(c)", "©");
+            VersionInfo.Text = Graide.Gui.Strings.Get("Version") + " " + Version.String;
+            Copyright.Text = Version.Copyright.Replace("(c)", "©");
         }
 
         private void OkButton_Click(object sender, RoutedEventArgs e)

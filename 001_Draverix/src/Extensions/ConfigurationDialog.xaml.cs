@@ -84,7 +84,7 @@ namespace Draverix.Extensions
             panel.Children.Add(textBlock);
 
             // An unavailable extension is still listed but greyed out and cannot be toggled.
-            if (!Module.IsExtensionsAvailable(type))
+            if (!Module.IsExtensionAvailable(type))
             {
                 textBlock.Foreground = new SolidColorBrush(Color.FromArgb(255, 0x66, 0x66, 0x66));
                 panel.IsEnabled = false;
@@ -117,12 +117,12 @@ namespace Draverix.Extensions
         /// </summary>
         private int GetCurrentLcid()
         {
-            string VegasVersion = Module.GetVegasVersionString();
-            if (VegasVersion == null)
+            string vegasVersion = Module.GetVegasVersionString();
+            if (vegasVersion == null)
                 return 0;
             try
             {
-                return (int)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Sony Creative Software\\Vegas Pro\\" + VegasVersion + "\\Lang", "ULangID", 0);
+                return (int)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Sony Creative Software\\Vegas Pro\\" + vegasVersion + "\\Lang", "ULangID", 0);
             }
             catch
             {
@@ -159,7 +159,7 @@ namespace Draverix.Extensions
         /// </summary>
         private int EnumResLangProc(IntPtr hModule, IntPtr lpstType, IntPtr lpszName, short wIDLanguage, IntPtr lParam)
         {
-            vegasLanguageIds.Add((int)wIDLanguage);
+            vegasLanguageIds.Add(wIDLanguage);
             return 1;
         }
 
@@ -272,8 +272,8 @@ namespace Draverix.Extensions
             if (lcid != GetCurrentLcid())
             {
                 int exitCode = 1;
-                string VegasVersion = Module.GetVegasVersionString();
-                if (VegasVersion != null)
+                string vegasVersion = Module.GetVegasVersionString();
+                if (vegasVersion != null)
                 {
                     try
                     {
@@ -282,7 +282,7 @@ namespace Draverix.Extensions
                         {
                             UseShellExecute = true,
                             FileName = exe,
-                            Arguments = "\"" + VegasVersion + "\" " + lcid.ToString(),
+                            Arguments = "\"" + vegasVersion + "\" " + lcid.ToString(),
                             Verb = "runas"
                         });
                         process.WaitForExit();

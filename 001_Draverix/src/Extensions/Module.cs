@@ -116,7 +116,7 @@ namespace Draverix.Extensions
 
         public static bool ActivateExtension(Type type, bool enable)
         {
-            if (!IsExtensionsAvailable(type))
+            if (!IsExtensionAvailable(type))
                 return false;
 
             // The flag is written before the enable or disable step runs, so it stays changed even
@@ -169,7 +169,7 @@ namespace Draverix.Extensions
             return false;
         }
 
-        public static bool IsExtensionsAvailable(Type type)
+        public static bool IsExtensionAvailable(Type type)
         {
             // Only PreviewLevels depends on the version, and it needs 12 or later. An unknown
             // version (0) makes it unavailable.
@@ -178,7 +178,7 @@ namespace Draverix.Extensions
 
         public static bool IsExtensionEnabled(Type type)
         {
-            if (!IsExtensionsAvailable(type))
+            if (!IsExtensionAvailable(type))
                 return false;
 
             // A missing key or value, or text that does not parse, leaves the extension enabled.

@@ -283,7 +283,7 @@ namespace Draverix.Extensions
             mii.cbSize = (uint)Win32.MENUITEMINFO.sizeOf;
             mii.fMask = (uint)(Win32.MIM.FTYPE | Win32.MIM.ID | Win32.MIM.STATE | Win32.MIM.STRING);
             mii.fType = (uint)Win32.MFT.OWNERDRAW;
-            mii.wID = (uint)firstId;
+            mii.wID = firstId;
             // Each item is inserted by position, and item N receives ID firstId + N. DrawItem and
             // Show depend on that mapping.
             UInt32 position = 1;
@@ -324,7 +324,7 @@ namespace Draverix.Extensions
             // The click handler runs after the native menu has been destroyed.
             MenuItems[index].PerformClick();
 
-            return (Int32)(id - firstId);
+            return index;
         }
     }
 }

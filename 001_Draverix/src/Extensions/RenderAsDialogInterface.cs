@@ -624,7 +624,7 @@ namespace Draverix.Extensions {
           value = (T)property.GetValue(obj, null);
           return true;
         }
-        System.Reflection.FieldInfo field = obj.GetType().GetField(path, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.FlattenHierarchy);;
+        System.Reflection.FieldInfo field = obj.GetType().GetField(path, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.FlattenHierarchy);
         if (field != null) {
           value = (T)field.GetValue(obj);
           return true;

@@ -53,11 +53,11 @@ namespace Draverix.Extensions.Fixes
             if  (iface==null)
                 return;
 
-		    bool? showFileOptions=iface.HideFileOptions;
+		    bool? hideFileOptions=iface.HideFileOptions;
    		    string folder=iface.SelectedFolder;
             // Only checked when file options are shown; the negated property name reads the
             // opposite way.
-            if  (showFileOptions==false && !Directory.Exists(folder))
+            if  (hideFileOptions==false && !Directory.Exists(folder))
                 {
 			    string message=Draverix.Graide.Gui.Strings.Get("FolderNotFound").Replace("$(FolderName)", folder);
 			    if	(iface.MessageBox(message, Draverix.Graide.Gui.Strings.Get("FolderNotFoundCaption"), MessageBoxButton.YesNo, MessageBoxImage.Question)==MessageBoxResult.Yes)

@@ -3,15 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Reflection;
-using SD = System.Drawing;
-using SDI = System.Drawing.Imaging;
-using SF = System.Windows.Forms;
-using SWC = System.Windows.Controls;
-using SWI = System.Windows.Input;
-using SWL = System.Windows.Documents;
-using SWM = System.Windows.Media;
-using SWS = System.Windows.Shapes;
-using ST = System.Text;
 using SW = System.Windows;
 using ScriptPortal.Vegas;
 
@@ -355,7 +346,6 @@ namespace Draverix.Extensions.PreviewLevels
 		private VegasRenderOption renderOption;
 		private static string effectId=null;
 		private static string presetDirectoryName=null;
-		private static readonly string effectId2="{Svfx:com.vegascreativesoftware:levels}";
 		private static readonly string tvPresetName="TV";
 		private static readonly string pcPresetName="PC";
 
