@@ -55,12 +55,12 @@ namespace Draverix.Graide.ColorMatch.Gui
 			// Minimum size of two pictures side by side (widths) and stacked (heights), each with
 			// its gap.
 			var horizontalWidth	= Math.Max(p1.DesiredSize.Width, p2.DesiredSize.Width) * 2 + HorizontalGap;
-			var verticalWidth	= Math.Max(p1.DesiredSize.Height, p2.DesiredSize.Height) * 2 + VerticalGap;
+			var verticalHeight	= Math.Max(p1.DesiredSize.Height, p2.DesiredSize.Height) * 2 + VerticalGap;
 
 			// When side by side does not fit, stacking is used if it fits; if neither fits, the
 			// longer axis decides.
 			if(availableSize.Width < horizontalWidth) {
-				if(availableSize.Height >= verticalWidth)
+				if(availableSize.Height >= verticalHeight)
 					return System.Windows.Controls.Orientation.Vertical;
 
 				if(availableSize.Width < availableSize.Height) {
@@ -73,7 +73,7 @@ namespace Draverix.Graide.ColorMatch.Gui
 			}
 			
 			// Stacking does not fit but side by side does.
-			if(availableSize.Height < verticalWidth)
+			if(availableSize.Height < verticalHeight)
 				return System.Windows.Controls.Orientation.Horizontal;
 
 			// When both fit, picks the layout giving the picture the larger 16:9 area.
