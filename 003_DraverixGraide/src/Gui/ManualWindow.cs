@@ -196,7 +196,6 @@ namespace Draverix.Graide.Gui
 				Image image = child as Image;
 				if (image != null)
 				{
-					ImageSource src = image.Source;
 					if (image.Style == unscaledStyle)
 						image.SetValue(RenderOptions.BitmapScalingModeProperty, mode);
 				}
@@ -356,8 +355,7 @@ namespace Draverix.Graide.Gui
 			DocumentViewer.Document = document;
 
 			// The manual's title is stored in the document's Tag.
-			string documentTitle = document.Tag as string;
-			this.Title = documentTitle;
+			this.Title = document.Tag as string;
 
 			UpdateTableOfContents();
 

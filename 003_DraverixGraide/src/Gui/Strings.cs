@@ -49,7 +49,7 @@ namespace Draverix.Graide.Gui
                 // "Item[]" refreshes every indexer binding. The second event refreshes bindings to
                 // the Language property.
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item[]"));
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(registryValue));
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Language)));
             }
 #pragma warning disable 0067
             public event PropertyChangedEventHandler PropertyChanged;

@@ -172,7 +172,7 @@ namespace Draverix.Graide.ColorCurves.Gui
                 // Saves and then overwrites visibility for curve indices 0 to 11, matching the
                 // twelve boxes created. The curves of the maximized box stay visible and all
                 // others are hidden.
-                restoreState = new bool[12];
+                restoreState = new bool[CurvesManager.CurveCount];
                 for (int i = 0; i < restoreState.Length; i++)
                 {
                     restoreState[i] = manager.Curves[i].IsVisible;

@@ -147,12 +147,12 @@ namespace Draverix.Graide.ColorCurves.Gui.Curves
         /// </summary>
         public PasteNodesAction(IEnumerable<Curve> curves, IEnumerable<NodeBackup> nodes, NodeSelection nodeSelection)
         {
-            var tmpc = curves.ToArray();
-            targetCurves = tmpc.Select(c => c.Index).ToArray();
+            var curveArray = curves.ToArray();
+            targetCurves = curveArray.Select(c => c.Index).ToArray();
             this.nodes = nodes.ToArray();
 
             List<NodeBackup> backups = new List<NodeBackup>();
-            foreach (Curve curve in tmpc)
+            foreach (Curve curve in curveArray)
             {
                 foreach (Node node in curve.Nodes)
                 {
@@ -274,7 +274,7 @@ namespace Draverix.Graide.ColorCurves.Gui.Curves
         public override void Undo(ICurvesActionHost host)
         {
             var effect = host.Effect;
-            bool[] changed = new bool[12];
+            bool[] changed = new bool[CurvesManager.CurveCount];
             foreach (NodeBackup backup in nodeBackups) {
                 backup.Restore(effect);
                 changed[backup.CurveIndex] = true;
@@ -288,9 +288,9 @@ namespace Draverix.Graide.ColorCurves.Gui.Curves
     }
     internal class EnableCurvesAction : EditAction
     {
-        public bool[] IsCurveAffected { get; } = new bool[12];
-        public bool[] WasEnabled { get; } = new bool[12];
-        public bool[] IsEnabled { get; private set; } = new bool[12];
+        public bool[] IsCurveAffected { get; } = new bool[CurvesManager.CurveCount];
+        public bool[] WasEnabled { get; } = new bool[CurvesManager.CurveCount];
+        public bool[] IsEnabled { get; private set; } = new bool[CurvesManager.CurveCount];
         public EnableCurvesAction(Curve curve, bool enable) {
             this.IsCurveAffected[curve.Index] = true;
             IsEnabled[curve.Index] = enable;
@@ -303,8 +303,8 @@ namespace Draverix.Graide.ColorCurves.Gui.Curves
         }
         public override bool Do(ICurvesActionHost host)
         {
-            bool isActionRecored = false;
-            for (int i = 0; i < 12; i++) {
+            bool isActionRecorded = false;
+            for (int i = 0; i < CurvesManager.CurveCount; i++) {
                 if (IsCurveAffected[i]) {
                     // The previous state is captured at Do time. Only curves whose state actually
                     // changed count as a recorded action.
@@ -312,11 +312,11 @@ namespace Draverix.Graide.ColorCurves.Gui.Curves
                     if (WasEnabled[i] != IsEnabled[i]) {
                         host.Effect.EnableCurve(i, IsEnabled[i]);
                         host.OnCurveIsEnabledChanged(i);
-                        isActionRecored = true;
+                        isActionRecorded = true;
                     }
                 }
             }
-            return isActionRecored;
+            return isActionRecorded;
         }
         public override void Undo(ICurvesActionHost host)
         {
@@ -371,11 +371,11 @@ namespace Draverix.Graide.ColorCurves.Gui.Curves
         /// </summary>
         public ResetCurvesAction(IEnumerable<Curve> curves){
             if (curves != null) {
-                Curve[] tmp = curves.ToArray();
-                curveIndices = new int[tmp.Length];
-                nodeBackups = new NodeBackup[tmp.Length][];
+                Curve[] curveArray = curves.ToArray();
+                curveIndices = new int[curveArray.Length];
+                nodeBackups = new NodeBackup[curveArray.Length][];
                 for (int i = 0; i < curveIndices.Length; i++) {
-                    Curve curve = tmp[i];
+                    Curve curve = curveArray[i];
                     curveIndices[i] = curve.Index;
                     nodeBackups[i] = new NodeBackup[curve.Nodes.Count];
                     for (int ni = 0; ni < nodeBackups[i].Length; ni++) {

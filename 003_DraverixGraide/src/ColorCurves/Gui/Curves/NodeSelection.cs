@@ -18,13 +18,13 @@ namespace Draverix.Graide.ColorCurves.Gui.Curves
         /// Every list is created in the constructor and never replaced, so no entry is ever null.
         /// Clearing a list empties it in place.
         /// </summary>
-        private List<int>[] selectedNodeIds = new List<int>[12];
+        private List<int>[] selectedNodeIds = new List<int>[CurvesManager.CurveCount];
 
         public NodeSelection (IColorCurvesEffect effect, Curve[] curves)
         {
             this.effect = effect;
             this.curves = curves;
-            for (int ci = 0; ci < 12; ci++) {
+            for (int ci = 0; ci < CurvesManager.CurveCount; ci++) {
                 selectedNodeIds [ci] = new List<int> ();
             }
         }
@@ -85,7 +85,7 @@ namespace Draverix.Graide.ColorCurves.Gui.Curves
         {
             bool changed = false;
             bool isCurveSelected = false;
-            for (int ci = 0; ci < 12; ci++) {
+            for (int ci = 0; ci < CurvesManager.CurveCount; ci++) {
                 if (selectedNodeIds [ci].Count > 0) {
                     if (!isCurveSelected) {
                         isCurveSelected = true;
@@ -106,7 +106,7 @@ namespace Draverix.Graide.ColorCurves.Gui.Curves
         public void LimitSelection (Curve curve)
         {
             bool changed = false;
-            for (int ci = 0; ci < 12; ci++) {
+            for (int ci = 0; ci < CurvesManager.CurveCount; ci++) {
                 if (ci != curve.Index && selectedNodeIds [ci].Count > 0) {
                     selectedNodeIds [ci].Clear ();
                     changed = true;
