@@ -96,8 +96,7 @@ namespace Draverix.Graide.Gui
 			}
 			else if (target.StartsWith(httpPrefix, StringComparison.Ordinal) || target.StartsWith("https://", StringComparison.Ordinal) || target.StartsWith("mailto:", StringComparison.Ordinal))
 			{
-				ProcessStartInfo start = new ProcessStartInfo(e.Uri.AbsoluteUri);
-				Process.Start(start);
+				Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri));
 			}
 		}
 
@@ -297,8 +296,7 @@ namespace Draverix.Graide.Gui
 			DocumentViewer.Document = document;
 			// The document's Tag supplies the window title. A non-string Tag leaves the title
 			// null.
-			var title = document.Tag as string;
-			Title = title;
+			Title = document.Tag as string;
 			UpdateTableOfContents();
 			return true;
 		}

@@ -31,7 +31,7 @@ namespace Draverix.Graide.Gui
 			{
 				if (serviceProvider.GetService(typeof(IProvideValueTarget)) is IProvideValueTarget service)
 				{
-					if (service.TargetProperty is DependencyProperty property)
+					if (service.TargetProperty is DependencyProperty)
 					{
 						var target = service.TargetObject as DependencyObject;
 						// Inside templates the target is not yet a real element. Returning the
@@ -46,8 +46,8 @@ namespace Draverix.Graide.Gui
 					{
 						// A CLR property gets the current value now and is registered so that
 						// UpdateClrBindings can set it again later.
-						var property2 = (PropertyInfo)service.TargetProperty;
-						var binding = new ClrStringBinding(service.TargetObject, property2, Key);
+						var targetProperty = (PropertyInfo)service.TargetProperty;
+						var binding = new ClrStringBinding(service.TargetObject, targetProperty, Key);
 						clrBindings.Remove(binding);
 						clrBindings.Add(binding);
 					}
