@@ -372,23 +372,23 @@ namespace Draverix.Graide.ColorCurves.Gui
             double measuredHeight = 0;
 
             // Each child is offered one grid cell, not unlimited space.
-            Size infinite = new Size(availableSize.Width / columns, availableSize.Height / rows);
+            Size cellSize = new Size(availableSize.Width / columns, availableSize.Height / rows);
 
             for (int i = 0; i < Children.Count; i++)
             {
                 // Every child is measured before the visibility check, hidden ones included.
-                Children[i].Measure(infinite);
+                Children[i].Measure(cellSize);
                 CurveBox box = Children[i] as CurveBox;
                 if (box != null && box.Visibility == Visibility.Visible)
                 {
                     // Width adds up along a row, and each row starts below the tallest total of
                     // the rows before it. A box contributes at most its cell size in each
                     // direction.
-                    width += Math.Min(infinite.Width, box.DesiredSize.Width);
+                    width += Math.Min(cellSize.Width, box.DesiredSize.Width);
                     measuredWidth = Math.Max(measuredWidth, width);
                     measuredHeight = Math.Max(
                         measuredHeight,
-                        firstHeight + Math.Min(infinite.Height, box.DesiredSize.Height));
+                        firstHeight + Math.Min(cellSize.Height, box.DesiredSize.Height));
                     col++;
                     if (col == columns)
                     {
